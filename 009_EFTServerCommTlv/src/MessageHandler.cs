@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using EFTServer.Comm.Tlv.Messages;
+using EFTServer.Terminal;
+using Lorlaren.Classes;
+
+namespace EFTServer.Comm.Tlv
+{
+    public class MessageHandler
+    {
+        private readonly object _messageHandlersLock = new object();
+        private readonly List<MessageHandlerMessage> _messageHandlers;
+
+        private readonly LogLineDelegate _onLogLine;
+
+        public MessageHandler(LogLineDelegate onLogLine)
+        {
+            _onLogLine = onLogLine;
+            _messageHandlers = new List<MessageHandlerMessage>();
+        }
+
+        public Task<T> WaitFor<T>(MessageType messageType, CancellationToken token, int timeoutInMs = 0) where T : ITlvMessage
+        {
+            var finished = new AsyncAutoResetEvent<T>();
+            One(messageType, message =>
+            {
+                finished.Set((T) message);
+            });
+
+            var ct = timeoutInMs > 0 ? CancellationTokenSource.CreateLinkedTokenSource(new CancellationTokenSource(timeoutInMs).Token, token).Token : token;
+
+            return finished.WaitOne(ct);
+        }
+
+        public void On<T>(MessageType messageType, Action<T> action) where T : ITlvMessage
+        {
+            lock (_messageHandlersLock)
+            {
+                _messageHandlers.Add(new MessageHandlerMessage(messageType, message => action((T) message)));
+            }
+        }
+
+        public void On(MessageType messageType, Action<ITlvMessage> message)
+        {
+            lock (_messageHandlersLock)
+            {
+                _messageHandlers.Add(new MessageHandlerMessage(messageType, message));
+            }
+        }
+
+        public void Off(MessageType messageType)
+        {
+            lock (_messageHandlersLock)
+            {
+                foreach (var m in _messageHandlers.Where(m => m.MessageType == messageType).ToList())
+                {
+                    _messageHandlers.Remove(m);
+                }
+            }
+        }
+
+        public void One(MessageType messageType, Action<ITlvMessage> message)
+        {
+            lock (_messageHandlersLock)
+            {
+                _messageHandlers.Add(new MessageHandlerMessage(messageType, message, true));
+            }
+        }
+
+        public void ProcessMessage(ITlvMessage message)
+        {
+            try
+            {
+                //Grab handlers
+                List<MessageHandlerMessage> handlers;
+                lock (_messageHandlersLock)
+                {
+                    handlers = _messageHandlers.Where(h => h.MessageType == message.Header.MessageType).ToList();
+                }
+
+                foreach (var h in handlers)
+                {
+                    try
+                    {
+                        if (h.SingleUse)
+                        {
+                            lock (_messageHandlersLock)
+                            {
+                                _messageHandlers.Remove(h);
+                            }
+                        }
+
+                        h.Handler?.Invoke(message);
+                    }
+                    catch (Exception ex)
+                    {
+                        WriteToLog(ex.Message, ex);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                WriteToLog(ex.Message, ex);
+                throw;
+            }
+        }
+
+        private void WriteToLog(string message, Exception ex = null, [CallerFilePath] string callerFilePath = null, [CallerMemberName] string methodName = null, [CallerLineNumber]int lineNumber = 0)
+        {
+            _onLogLine?.Invoke(message, ex, callerFilePath, methodName, lineNumber);
+        }
+    }
+
+    public class MessageHandlerMessage
+    {
+        public MessageHandlerMessage(MessageType messageType, Action<ITlvMessage> handler, bool singleUse = false)
+        {
+            MessageType = messageType;
+            Handler = handler;
+            SingleUse = singleUse;
+        }
+
+        public bool SingleUse { get; }
+
+        public Action<ITlvMessage> Handler { get; }
+
+        public MessageType MessageType { get; }
+    }
+}
