@@ -8,7 +8,7 @@ using System.Resources;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
-using ZenroNoClient;
+using ZenroNo;
 
 namespace EFTServer.Terminal
 {
@@ -332,7 +332,7 @@ namespace EFTServer.Terminal
 			{
 
 			}
-			public TransactionResult(TransactionResultEnum result2, string message, string receiptNumber, CardType cardType = CardType.Unknown) : this(result2, message, receiptNumber, null, null, cardType)
+			public TransactionResult(TransactionResultEnum result2, string message, string receiptNumber, CardType cardType = CardType.Unknown) : this(result2, message, receiptNumber, null, (IEnumerable<EFTReceipt>) null, cardType)
 			{
 
 			}
@@ -348,7 +348,7 @@ namespace EFTServer.Terminal
 
 			}
 			
-			public TransactionResult(TransactionResultEnum result2, string message, string receiptNumber, int? amountInCents, CardType cardType = CardType.Unknown) : this(result2, message, receiptNumber, amountInCents, null, cardType)
+			public TransactionResult(TransactionResultEnum result2, string message, string receiptNumber, int? amountInCents, CardType cardType = CardType.Unknown) : this(result2, message, receiptNumber, amountInCents, (IEnumerable<EFTReceipt>) null, cardType)
 			{
 
 			}

@@ -14,7 +14,7 @@ namespace EFTServer.Terminal
 
         void AddEJournal(string data);
 
-        void CloseTransaction(DateTime dt, string result, int? amountInCents, string receiptNumber);
+        void CloseTransaction(DateTime dt, string result, int? amountInCents = null, string receiptNumber = null);
 
         /// <summary>
         /// Prints a block of journal lines.

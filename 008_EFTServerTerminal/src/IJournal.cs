@@ -15,7 +15,7 @@ namespace EFTServer.Terminal
         void OpenTransaction(DateTime businessDate, DateTime dt, JRNL_TransactionType type, int? amountInCents,
             string receiptNumber, string languageCode = "EN");
 
-        void CloseTransaction(DateTime dt, string result, int? amountInCents, string receiptNumber);
+        void CloseTransaction(DateTime dt, string result, int? amountInCents = null, string receiptNumber = null);
         void DisplayText(DateTime dt, string text, JournalIcons icon = JournalIcons.Info);
         /// <summary>
         /// Records a printed receipt of the given type in the journal.

@@ -10,15 +10,15 @@ namespace EFTServer.Terminal
         /// </summary>
         /// <param name="configuration">the configuration holding the current shift number</param>
         /// <param name="terminal">the terminal to used in case the config needs to be re-saved</param>
-        /// <param name="doesTransactionTypeWarrentIncrementation">whether or not the transaction in question should trigger
+        /// <param name="reset">whether or not the transaction in question should trigger
         /// an increment in shift number that may be proceeding it</param>
         /// <returns>the shift number associated with the current shift</returns>
-        public static int GetCurrentShiftNumber(this IConfiguration configuration, ITerminal terminal, bool doesTransactionTypeWarrentIncrementation)
+        public static int GetCurrentShiftNumber(this IConfiguration configuration, ITerminal terminal, bool reset = false)
         {
             // The number is returned unchanged, even 0, until the shift is marked reconciled and
             // the caller's transaction warrants a new shift.
             var shiftNumber = configuration.ShiftNumber;
-            if (doesTransactionTypeWarrentIncrementation && configuration.ShiftReconciliated)
+            if (reset && configuration.ShiftReconciliated)
             {
                 ++shiftNumber;
                 // Wraps 999 back to 1, keeping the number in the range 1..999. 0 is never produced

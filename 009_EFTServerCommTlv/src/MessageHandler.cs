@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using EFTServer.Comm.Tlv.Messages;
 using EFTServer.Terminal;
-using Lorlaren.Classes;
 
 namespace EFTServer.Comm.Tlv
 {

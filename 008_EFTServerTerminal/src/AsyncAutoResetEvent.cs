@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Lorlaren.Classes
+namespace EFTServer.Terminal
 {
     /// <summary>
     /// An awaitable auto reset signal: each Set releases exactly one queued waiter in the order
