@@ -12,17 +12,6 @@ namespace EFTServer
         private bool _showPrintPreview;
         private string _printerName;
 
-        #region BaseServer and Terminal references
-
-        /// <summary>
-        /// Set outside this file; Form1 holds the references that tie the terminal, logging and
-        /// printer parts together.
-        /// </summary>
-        private BaseServer _baseServer;
-        private Terminal.Terminal _terminal;
-
-        #endregion
-
         #region Logging
 
         private Logging _logging;
@@ -31,7 +20,6 @@ namespace EFTServer
 
         #region Printer
 
-        private Printer _printer;
         /// <summary>
         /// Preview list on the form that Printer writes receipts into through IPrinterPreview.
         /// </summary>

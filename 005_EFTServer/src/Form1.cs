@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using ZenroNo;
-using EFTServer.Options;
 using EFTServer.Terminal;
 using EFTServer.Terminal.Dummy;
 using Microsoft.Win32;
@@ -32,7 +31,7 @@ namespace EFTServer
 
 			public TerminalType Type
 			{
-				get { return (TerminalType)(ReadValueFromRegistry("TerminalType") ?? (int)TerminalType.none); }
+				get { return (TerminalType)(ReadValueFromRegistry("TerminalType") ?? (int)TerminalType.None); }
 				set { WriteValueToRegistry("TerminalType", (int)value); }
 			}
 
@@ -82,22 +81,22 @@ namespace EFTServer
 			ThreadSafe.InvokeOnMainThread(this, () =>
 			{
 				var bConnected = terminal?.Connected ?? false;
-				var support = terminal?.GetTerminalAttribute()?.TerminalSupport ?? TerminalSupport.NotConnected;
+				var support = terminal?.GetTerminalAttribute()?.TerminalSupport ?? TerminalSupport.None;
 
 				if (TerminalMenu.Enabled != bConnected)
 				{
 					toolStripButtonPay.Enabled = bConnected && support.HasFlag(TerminalSupport.Payment);
 					toolStripButtonReprint.Enabled = bConnected && support.HasFlag(TerminalSupport.Reprint);
-					toolStripButtonSummaryReport.Enabled = bConnected && support.HasFlag(TerminalSupport.ReportEndOfDay);
+					toolStripButtonSummaryReport.Enabled = bConnected && support.HasFlag(TerminalSupport.Reconciliation);
 					TerminalInfoMenuItem.Enabled = bConnected && support.HasFlag(TerminalSupport.TerminalInfo);
 
 					TerminalMenu.Enabled = bConnected;
 					PaymentMenuItem.Enabled = support.HasFlag(TerminalSupport.Payment);
 					RefundMenuItem.Enabled = support.HasFlag(TerminalSupport.Refund);
 					ReprintMenuItem.Enabled = support.HasFlag(TerminalSupport.Reprint);
-					PrintSummaryReportMenuItem.Enabled = support.HasFlag(TerminalSupport.ReportEndOfDay);
-					PrintSummaryReportWithParametersMenuItem.Enabled = support.HasFlag(TerminalSupport.ReportShift);
-					PrintSummaryReportWithParametersMenuItem.Visible = support.HasFlag(TerminalSupport.ReportShift);
+					PrintSummaryReportMenuItem.Enabled = support.HasFlag(TerminalSupport.Reconciliation);
+					PrintSummaryReportWithParametersMenuItem.Enabled = support.HasFlag(TerminalSupport.ReconciliationWithParam);
+					PrintSummaryReportWithParametersMenuItem.Visible = support.HasFlag(TerminalSupport.ReconciliationWithParam);
 					listBoxReceipt.Enabled = bConnected;
 				}
 
@@ -166,7 +165,7 @@ namespace EFTServer
 			_display = new DisplayForm(logging);
 			var displayHandle = ((DisplayForm)_display).Handle; // Create handle in main thread
 
-			_printer = new Printer(config.ReceiptOutput == ReceiptOutputEnum.Thermal, listBoxReceipt, logging);
+			_printer = new Printer(config.ReceiptOutput == ReceiptOutputEnum.integrated, listBoxReceipt, logging);
 
 			_eft = new EFT(selectedTerminal, config, _journal, _eJournal, new TerminalState(), logging, semaphore);
 			_eft.OnStateChanged += UpdateLayoutForTerminal;
@@ -306,7 +305,7 @@ namespace EFTServer
 			if (sf.ShowDialog() == DialogResult.OK && sf.Modified)
 			{
 				// Add a log entry in the visible journal first
-				listViewJournal.DisplayText(DateTime.Now, strings.JOURNAL_BEGIN_DISCONNECT, JournalIcons.Disconnect);
+				listViewJournal.DisplayText(DateTime.Now, strings.JOURNAL_BEGIN_DISCONNECT, JournalIcons.GreenPlus);
 				await _eft.Disconnect();
 				_eft.Config.Save(_eft.Terminal);
 				listBoxReceipt.Items.Clear();
@@ -349,7 +348,7 @@ namespace EFTServer
 				var semaphore = new Semaphore(terminalInfo.Interface + ".EFT");
 				_display = new DisplayForm(logging);
 				var displayHandle = ((DisplayForm)_display).Handle;
-				_printer = new Printer(config.ReceiptOutput == ReceiptOutputEnum.Thermal, listBoxReceipt, logging);
+				_printer = new Printer(config.ReceiptOutput == ReceiptOutputEnum.integrated, listBoxReceipt, logging);
 				_eft = new EFT(terminal, config, _journal, _eJournal, new TerminalState(), logging, semaphore);
 				MessageReceiverForm.UpdateEFT(_eft);
 				Text = @"EFTServer .NET - " + _eft.Terminal.Id;

@@ -26,7 +26,7 @@ namespace EFTServer
          var sTime = xmlTransaction?.Attribute("Time")?.Value;
          DateTime = StringToDateTime(sDate, sTime);
 
-         ReceiptType receiptType = ReceiptType.Unkown;
+         ReceiptType receiptType = ReceiptType.Unknown;
          var lines = new List<PrintLine>();
 
          // Descendants covers every level, so nested Receipt, PrintLine and Result elements are
@@ -43,7 +43,7 @@ namespace EFTServer
             if (Journal.XmlNames
                .Where(kvp => kvp.Value == xmlName)
                .Select(kvp => kvp.Key)
-               .FirstOrDefault() != JRNL_TransactionType.Unknown)
+               .FirstOrDefault() != JRNL_TransactionType.TT_UNKNOWN)
             {
                // Transaction
                if (int.TryParse(element.Attribute("AmountInCents")?.Value, out var amountInCents))
@@ -63,7 +63,7 @@ namespace EFTServer
                      var value = element.Attribute("Type")?.Value;
                      if (!Enum.TryParse(value, out receiptType))
                      {
-                        receiptType = ReceiptType.Unkown;
+                        receiptType = ReceiptType.Unknown;
                      }
 
                      break;
@@ -130,7 +130,7 @@ namespace EFTServer
       }
 
       private static JRNL_TransactionType ParseTransactionType(string sString) =>
-            Enum.TryParse(sString, true, out JRNL_TransactionType result) ? result : JRNL_TransactionType.Unknown;
+            Enum.TryParse(sString, true, out JRNL_TransactionType result) ? result : JRNL_TransactionType.TT_UNKNOWN;
 
       /// <summary>
       /// File names are yyyyMM followed by a two-digit week number, e.g. week 9 of March 2024 is

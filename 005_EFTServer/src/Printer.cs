@@ -13,7 +13,7 @@ namespace EFTServer
     // ReSharper disable once InheritdocConsiderUsage
     public class Printer : IPrinter, IDisposable
     {
-        private const string WinprintFolder = @"C:\WinPrint\OPOS\";
+        private static readonly string WinprintFolder = System.Configuration.ConfigurationManager.AppSettings["WinprintFolder"] ?? @"C:\WinPrint\OPOS\";
 
         private readonly bool _integratedReceiptAllowed;
         ILogging Logging;
@@ -93,7 +93,7 @@ namespace EFTServer
                 // The eft prefix needs all three: integrated receipts allowed in the constructor,
                 // requested by the caller, and an EFT receipt; anything else gets tr.
                 var bEFTReceipt = (_integratedReceiptAllowed && useIntegratedReceipt &&
-                                   receiptType == ReceiptType.EFTReceipt);
+                                   receiptType == ReceiptType.CustomerReceipt);
                 var sNewJob = sJob.Replace("{DeleteThis}", bEFTReceipt ? "eft" : "tr");
                 Logging.WriteToLog("Printer: Moving printjob to: " + sNewJob);
                 File.Move(sJob, sNewJob);

@@ -51,62 +51,62 @@ namespace EFTServer
             _businessDate = businessDate;
             switch (type)
             {
-                case JRNL_TransactionType.Payment:
+                case JRNL_TransactionType.TT_PAYMENT:
                     {
                         // A null amount formats as empty text in the message.
-                        AddRow(JournalIcons.Operation, dt, string.Format(strings.JOURNAL_BEGIN_PAYMENT, receiptNumber, amountInCents));
+                        AddRow(JournalIcons.GreenArrow, dt, string.Format(strings.JOURNAL_BEGIN_PAYMENT, receiptNumber, amountInCents));
                         break;
                     }
-                case JRNL_TransactionType.Refund:
+                case JRNL_TransactionType.TT_REFUND:
                     {
-                        AddRow(JournalIcons.Operation, dt, string.Format(strings.JOURNAL_BEGIN_REFUND, receiptNumber, amountInCents));
+                        AddRow(JournalIcons.GreenArrow, dt, string.Format(strings.JOURNAL_BEGIN_REFUND, receiptNumber, amountInCents));
                         break;
                     }
-                case JRNL_TransactionType.Cancelation:
+                case JRNL_TransactionType.TT_CANCELATION:
                     {
-                        AddRow(JournalIcons.Operation, dt, string.Format(strings.JOURNAL_BEGIN_CANCELATION, receiptNumber, amountInCents));
+                        AddRow(JournalIcons.GreenArrow, dt, string.Format(strings.JOURNAL_BEGIN_CANCELATION, receiptNumber, amountInCents));
                         break;
                     }
-                case JRNL_TransactionType.Reprint:
+                case JRNL_TransactionType.TT_REPRINT:
                     {
                         // Reprint, report, diagnosis, line test and connection rows show no
                         // receipt number or amount.
-                        AddRow(JournalIcons.Print, dt, strings.JOURNAL_BEGIN_REPRINT);
+                        AddRow(JournalIcons.Printer, dt, strings.JOURNAL_BEGIN_REPRINT);
                         break;
                     }
-                case JRNL_TransactionType.SummaryReport:
+                case JRNL_TransactionType.TT_SUMMARY_REPORT:
                     {
-                        AddRow(JournalIcons.Report, dt, strings.JOURNAL_BEGIN_SUMMARY_REPORT);
+                        AddRow(JournalIcons.Document, dt, strings.JOURNAL_BEGIN_SUMMARY_REPORT);
                         break;
                     }
-                case JRNL_TransactionType.ListStoredTransactions:
+                case JRNL_TransactionType.TT_LIST_UNSEND_TRANSACTIONS:
                     {
-                        AddRow(JournalIcons.Diagnostics, dt, strings.JOURNAL_BEGIN_LIST_UNSEND_TRANSACTIONS);
+                        AddRow(JournalIcons.Notepad, dt, strings.JOURNAL_BEGIN_LIST_UNSEND_TRANSACTIONS);
                         break;
                     }
-                case JRNL_TransactionType.Diagnosis:
+                case JRNL_TransactionType.TT_DIAGNOSIS:
                     {
-                        AddRow(JournalIcons.Diagnostics, dt, strings.JOURNAL_BEGIN_DIAGNOSIS);
+                        AddRow(JournalIcons.Notepad, dt, strings.JOURNAL_BEGIN_DIAGNOSIS);
                         break;
                     }
-                case JRNL_TransactionType.TestHostLine:
+                case JRNL_TransactionType.TT_TEST_HOSTCONNECTION:
                     {
-                        AddRow(JournalIcons.Diagnostics, dt, strings.JOURNAL_BEGIN_TEST_HOSTCONNECTION);
+                        AddRow(JournalIcons.Notepad, dt, strings.JOURNAL_BEGIN_TEST_HOSTCONNECTION);
                         break;
                     }
-                case JRNL_TransactionType.Initialization:
+                case JRNL_TransactionType.TT_INIT:
                     {
-                        AddRow(JournalIcons.Connection, dt, strings.JOURNAL_BEGIN_INIT);
+                        AddRow(JournalIcons.GreenPlus, dt, strings.JOURNAL_BEGIN_INIT);
                         break;
                     }
-                case JRNL_TransactionType.Connect:
+                case JRNL_TransactionType.TT_CONNECT:
                     {
-                        AddRow(JournalIcons.Connection, dt, strings.JOURNAL_BEGIN_CONNECT);
+                        AddRow(JournalIcons.GreenPlus, dt, strings.JOURNAL_BEGIN_CONNECT);
                         break;
                     }
-                case JRNL_TransactionType.Disconnect:
+                case JRNL_TransactionType.TT_DISCONNECT:
                     {
-                        AddRow(JournalIcons.Connection, dt, strings.JOURNAL_BEGIN_DISCONNECT);
+                        AddRow(JournalIcons.GreenPlus, dt, strings.JOURNAL_BEGIN_DISCONNECT);
                         break;
                     }
             }
@@ -118,10 +118,10 @@ namespace EFTServer
             // added together in that order.
             ThreadSafe.InvokeOnMainThread(this, () =>
                                                                 {
-                                                                    // Only a result starting with "OK" gets the Yes
+                                                                    // Only a result starting with "OK" gets the OK
                                                                     // icon; a null, empty or other result gets the
-                                                                    // Delete icon.
-                                                                    var kind = (sResult?.StartsWith("OK") ?? false) ? JournalIcons.Yes : JournalIcons.Delete;
+                                                                    // Failed icon.
+                                                                    var kind = (sResult?.StartsWith("OK") ?? false) ? JournalIcons.OK : JournalIcons.Failed;
                                                                     AddRow(kind, dt, string.Format(strings.JOURNAL_RESULT, sResult, receiptNumber, amountInCents));
                                                                     // The blank row without an icon separates one closed
                                                                     // transaction from the next.

@@ -9,7 +9,6 @@ using System;
  using ZenroNo;
  using ZenroNo.Wrapper;
  using EFTServer.Terminal;
- using EFTServer.Terminal.Protocol;
  using Newtonsoft.Json;
  using RestSharp;
  using IPAddress = ZenroNo.Wrapper.IPAddress;

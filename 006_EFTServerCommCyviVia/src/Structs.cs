@@ -88,11 +88,11 @@ namespace EFTServer.Comm.CyviVia
         /// </summary>
         public IEcrWsMessage GetMessage()
         {
-            // The cast on RejectMessage gives the '??' chain the common type IEcrWsMessage;
-            // without it the operands would have unrelated class types and the expression would
-            // not compile.
-            return TimeoutMessage ?? (IEcrWsMessage) RejectMessage ?? ConnectCompleteMessage ?? TransactionUpdateMessage ??
-                   TransactionCompleteMessage ?? PrintCommandMessage ?? PrintCompleteMessage ?? AbortMessage ??
+            // '??' groups from the right, so the cast on AbortMessage, the innermost pair, gives the
+            // chain the common type IEcrWsMessage; without it the operands would have unrelated
+            // class types and the expression would not compile.
+            return TimeoutMessage ?? RejectMessage ?? ConnectCompleteMessage ?? TransactionUpdateMessage ??
+                   TransactionCompleteMessage ?? PrintCommandMessage ?? PrintCompleteMessage ?? (IEcrWsMessage) AbortMessage ??
                    PrintFinancialStatisticsCommandMessage;
         }
     }

@@ -93,5 +93,11 @@ namespace EFTServer.Comm.CyviVia
         ManuallyDisapproved,
         [EnumMember(Value = "PressGreenToStart")]
         PressGreenToStart,
+
+        // Set by the terminal, never sent by the service.
+        TransactionCallFailed,
+        NotExecutedOnPaymentServer,
+        Disconnected,
+        InConsistentV1Response,
     }
 }

@@ -1,5 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Xml.Serialization;
+using EFTServer.Terminal;
+using Microsoft.Win32;
 
 using EFTServer.Comm.CyviVia;
 using EFTServer.Terminal.CyviVia;
@@ -21,6 +28,90 @@ namespace EFTServer
 	internal static class Tools
 	{
 		private const int BYTES_TO_READ = 8;
+		private const string TerminalsKey = "SOFTWARE\\LORROLIO\\EFTServer.NET\\Terminals";
+
+		/// <summary>
+		/// Device name to terminal interface: every interface under its own name, and each named
+		/// device that a configuration was saved for.
+		/// </summary>
+		public static Dictionary<string, string> GetTerminals()
+		{
+			var terminals = TerminalHelper.Terminals.ToDictionary(t => t.Interface, t => t.Interface);
+			using (var key = Registry.LocalMachine.CreateSubKey(TerminalsKey))
+			{
+				foreach (var name in key?.GetValueNames() ?? new string[0])
+				{
+					if (key.GetValue(name) is string terminalInterface && terminals.ContainsKey(terminalInterface))
+						terminals[name] = terminalInterface;
+				}
+			}
+			return terminals;
+		}
+
+		/// <summary>
+		/// The saved configuration of a terminal interface, or a new one; Save writes it back and
+		/// records the device name of the terminal it is saved for.
+		/// </summary>
+		public static IConfiguration LoadConfig(string terminalInterface, Type configType)
+		{
+			var file = ConfigFile(terminalInterface);
+			IConfiguration config = null;
+			if (File.Exists(file))
+			{
+				try
+				{
+					using (var stream = File.OpenRead(file))
+						config = (IConfiguration)new XmlSerializer(configType).Deserialize(stream);
+				}
+				catch (Exception e)
+				{
+					Logging.WriteToMainLog($"LoadConfig {file}: {e.Message}");
+				}
+			}
+			config = config ?? (IConfiguration)Activator.CreateInstance(configType);
+			config.OnSave = (terminal, c) => SaveConfig(terminal, c);
+			return config;
+		}
+
+		private static void SaveConfig(ITerminal terminal, IConfiguration config)
+		{
+			var terminalInterface = terminal.GetTerminalAttribute().Interface;
+			using (var stream = File.Create(ConfigFile(terminalInterface)))
+				new XmlSerializer(config.GetType()).Serialize(stream, config);
+			if (!string.IsNullOrEmpty(terminal.Id))
+			{
+				using (var key = Registry.LocalMachine.CreateSubKey(TerminalsKey))
+					key?.SetValue(terminal.Id, terminalInterface);
+			}
+		}
+
+		private static string ConfigFile(string terminalInterface)
+		{
+			var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "LORROLIO", "EFTServer");
+			Directory.CreateDirectory(folder);
+			return Path.Combine(folder, terminalInterface + ".config.xml");
+		}
+
+		/// <summary>
+		/// Makes the folder, and gives all users full control of it where the platform keeps
+		/// access rules.
+		/// </summary>
+		public static void SetAllUsersFullControlAccessRights(string path)
+		{
+			var directory = Directory.CreateDirectory(path);
+			try
+			{
+				var security = directory.GetAccessControl();
+				security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
+					FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+					PropagationFlags.None, AccessControlType.Allow));
+				directory.SetAccessControl(security);
+			}
+			catch (Exception e) when (e is PlatformNotSupportedException || e is NotImplementedException || e is UnauthorizedAccessException)
+			{
+				Logging.WriteToMainLog($"SetAllUsersFullControlAccessRights {path}: {e.Message}");
+			}
+		}
 
 		/// <summary>
 		/// to compare two files in C# we can use the FileInfo to get the details for the files and then compare, 

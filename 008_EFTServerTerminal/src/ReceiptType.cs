@@ -9,6 +9,7 @@ namespace EFTServer.Terminal
         MerchantReceipt,
         MerchantReceiptSignature,
         CustomerReceiptSignature,
-        Reprint
+        Reprint,
+        Unknown
     }
 }

@@ -1,10 +1,11 @@
 namespace EFTServer.Terminal
 {
     /// <summary>
-    /// Values start at 1, so 0 is not a valid type.
+    /// Values of real types start at 1; None (0) stands where no type is known.
     /// </summary>
     public enum TerminalType
     {
+        None = 0,
         Gekoppeld = 1,
         Geintegreerd = 2
     }

@@ -3,9 +3,6 @@ using System.ComponentModel;
 using System.Xml.Serialization;
 
 using EFTServer.Comm.CyviVia;
-using EFTServer.Drawing;
-using EFTServer.Printing;
-using EFTServer.Serialization;
 
 namespace EFTServer.Terminal.CyviVia
 {
@@ -41,10 +38,10 @@ namespace EFTServer.Terminal.CyviVia
 		}
 
 		/// <summary>
-		/// Defaults give an empty ECR id, the standard service URL, receipts off, logging on, Dutch
+		/// Defaults give an empty ECR id, the standard service URL, separate receipts, logging on, Dutch
 		/// language and euro currency.
 		/// </summary>
-		public Configuration(Action<ITerminal, IConfiguration> save, string ecrId = "" , string url = "https://ecr.cyvivia.com:32002/ecr-ws-4.0/rest/ecr/4.0/", ReceiptOutputEnum receiptOutput = ReceiptOutputEnum.Off, bool logging = true, string languageCode = "NL", CurrencyEnum currency = CurrencyEnum.EuroZone, string password = "99999")
+		public Configuration(Action<ITerminal, IConfiguration> save, string ecrId = "" , string url = "https://ecr.cyvivia.com:32002/ecr-ws-4.0/rest/ecr/4.0/", ReceiptOutputEnum receiptOutput = ReceiptOutputEnum.separate, bool logging = true, string languageCode = "NL", CurrencyEnum currency = CurrencyEnum.EUR, string password = "99999")
 			: base(save, receiptOutput, logging, languageCode, currency, password)
 		{
 			ECRId = ecrId;

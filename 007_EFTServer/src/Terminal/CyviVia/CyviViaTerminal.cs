@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 
 namespace EFTServer.Terminal.CyviVia
 {
-    [EFTTerminal("CyviVia", EFTServer.TerminalType.EFT, EFTServer.TerminalSupport.INTEGRATED_EFT | EFTServer.TerminalSupport.DEVELOPMENT)]
+    [EFTTerminal("CyviVia", TerminalType.Geintegreerd, TerminalSupport.Payment | TerminalSupport.Refund | TerminalSupport.Reprint | TerminalSupport.Reconciliation)]
     public class CyviViaTerminal : ITerminal
     {
         public const string CertPassword = "<certificate-password>";
@@ -46,7 +46,7 @@ namespace EFTServer.Terminal.CyviVia
         /// holds the placeholder host, saves it, and then loads the client certificate; a missing
         /// ECR id or address throws.
         /// </summary>
-        public Task<bool> Init(string id, ZenroNo.ISocketCreator socketCreator, EFTServer.IConfiguration configuration, bool testEnvironment, ITerminalHost host)
+        public Task<bool> Init(string id, ZenroNo.ISocketCreator socketCreator, IConfiguration configuration, bool testEnvironment, ITerminalHost host)
         {
             try
             {
@@ -172,7 +172,7 @@ namespace EFTServer.Terminal.CyviVia
                         // Clearing the active order lets OnPrint print every receipt the reprint
                         // produces.
                         _activeReceiptNumber = null;
-                        _receiptType = ReceiptType.Receipt;
+                        _receiptType = ReceiptType.CustomerReceipt;
                         OnDisplayMessage?.Invoke(this, ConfigRes.MSG_START_REPRINTING, null);
                         var result = _brivaLor.Reprint();
                         return ToTransactionResult(result);
@@ -251,7 +251,7 @@ namespace EFTServer.Terminal.CyviVia
                             {
                                 new EFTButton(EFTButtonPosition.Left, ConfigRes.DlgCancel, _ => Abort(), 180, false)
                             });
-                        return StartTransaction(TransactionType.Payment, amountInCents, bucket);
+                        return StartTransaction(TransactionType.Purchase, amountInCents, bucket);
                     }
                 }, token).ConfigureAwait(false);
             }
@@ -318,14 +318,14 @@ namespace EFTServer.Terminal.CyviVia
             if (amountInCents <= 0)
             {
                 // The range text always shows 0 and 10000, whatever the limits checked here.
-                return new TransactionResult(TransactionResultEnum.Canceled, string.Format(ConfigRes.AmountOutOfRange, 0, 10000), bucket.ReceiptNumber, amountInCents, CardType.Unknown);
+                return new TransactionResult(TransactionResultEnum.Aborted, string.Format(ConfigRes.AmountOutOfRange, 0, 10000), bucket.ReceiptNumber, amountInCents, CardType.Unknown);
             }
             if (amountInCents > 999999)
             {
-                return new TransactionResult(TransactionResultEnum.Canceled, string.Format(ConfigRes.AmountOutOfRange, 0, 10000), bucket.ReceiptNumber, amountInCents, CardType.Unknown);
+                return new TransactionResult(TransactionResultEnum.Aborted, string.Format(ConfigRes.AmountOutOfRange, 0, 10000), bucket.ReceiptNumber, amountInCents, CardType.Unknown);
             }
 
-            _receiptType = ReceiptType.Receipt;
+            _receiptType = ReceiptType.CustomerReceipt;
             try
             {
                 // Set before the call so that OnPrint can drop receipts the host pushes for any
@@ -576,13 +576,13 @@ namespace EFTServer.Terminal.CyviVia
             }
             // After the first merchant receipt, the receipt type stays MerchantReceipt until the
             // next operation resets it.
-            if (isMerchantReceipt && _receiptType == ReceiptType.Receipt)
+            if (isMerchantReceipt && _receiptType == ReceiptType.CustomerReceipt)
             {
                 _receiptType = ReceiptType.MerchantReceipt;
             }
 
             // With no print handler attached, the receipt counts as printed.
-            return OnPrintReceipt?.Invoke(this, new EFTReceipt(transaction.OrderRef, _receiptType, printLines, kitchenPrint: true)) ?? true;
+            return OnPrintReceipt?.Invoke(this, new EFTReceipt(transaction.OrderRef, _receiptType, printLines, required: true)) ?? true;
 
         }
 
@@ -618,7 +618,7 @@ namespace EFTServer.Terminal.CyviVia
             OnDisplayMessage?.Invoke(this, $"{ConfigRes.RetryOrManualApproveTransaction}", null, new IButton[]
             {
                 new EFTButton(EFTButtonPosition.Middle, ConfigRes.DlgYes, _ => { result = ToTransactionResult(_brivaLor.Recovery(new CyviViaTransactionResult(TransactionStatus.TransactionCallFailed, amountInCents, receiptNumber, null, null, TransactionStatus.InConsistentV1Response, null, false))); buttonPressed.Set(); }, 0, true, false),
-                new EFTButton(EFTButtonPosition.Right, ConfigRes.DlgNo, _ => { result = new TransactionResult(TransactionResultEnum.NotApproved, "Unable to retreive transaction result", receiptNumber, amountInCents, CardType.Unknown); buttonPressed.Set(); }, 0, false, true)
+                new EFTButton(EFTButtonPosition.Right, ConfigRes.DlgNo, _ => { result = new TransactionResult(TransactionResultEnum.Failed, "Unable to retreive transaction result", receiptNumber, amountInCents, CardType.Unknown); buttonPressed.Set(); }, 0, false, true)
             });
 
             buttonPressed.WaitOne();
@@ -637,15 +637,15 @@ namespace EFTServer.Terminal.CyviVia
 
             switch (transaction.Result)
             {
-                case TransactionStatus.Approved:
-                    eftResult = TransactionResultEnum.Approved;
+                case TransactionStatus.Success:
+                    eftResult = TransactionResultEnum.Success;
                     break;
                 case TransactionStatus.TransactionCallFailed:
                 case TransactionStatus.NotExecutedOnPaymentServer:
-                    eftResult = TransactionResultEnum.Canceled;
+                    eftResult = TransactionResultEnum.Aborted;
                     break;
                 case TransactionStatus.Disconnected:
-                    eftResult = TransactionResultEnum.NotApproved;
+                    eftResult = TransactionResultEnum.Failed;
                     break;
                 default:
                     eftResult = TransactionResultEnum.Failed;
@@ -654,7 +654,7 @@ namespace EFTServer.Terminal.CyviVia
 
             string msg = "";
             // The message follows Status, while the result above follows Result.
-            if (transaction.Status != TransactionStatus.Approved)
+            if (transaction.Status != TransactionStatus.Success)
             {
                 if (transaction.Reason != null)
                 {
@@ -674,7 +674,7 @@ namespace EFTServer.Terminal.CyviVia
 
             // Every receipt the host returned is attached to the result, together with any
             // receipts already printed through OnPrint.
-            var receipts = transaction.Receipts.Select(r => new EFTReceipt(transaction.OrderRef, r.IsMerchantReceipt ? ReceiptType.MerchantReceipt : ReceiptType.Receipt, r.Lines.Select(l => new PrintLine(l, false, false, false)), kitchenPrint: true));
+            var receipts = transaction.Receipts.Select(r => new EFTReceipt(transaction.OrderRef, r.IsMerchantReceipt ? ReceiptType.MerchantReceipt : ReceiptType.CustomerReceipt, r.Lines.Select(l => new PrintLine(l, false, false, false)), required: true));
 
             return new TransactionResult(eftResult, msg, transaction.OrderRef, transaction.AmountInCents, receipts, CardTypeHelper.GetCardInfo(transaction.AidCard, transaction.AppPreferredName));
         }

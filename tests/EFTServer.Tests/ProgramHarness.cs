@@ -1,0 +1,110 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using EFTServer.Terminal;
+using ZenroNo;
+
+namespace EFTServer.Tests
+{
+    /// <summary>
+    /// Joins an EFT to the program's own classes as Form1 does (Logging, EJournal, Journal over a
+    /// JournalControl, Semaphore, DisplayForm, Printer over a PrinterControl, Form1's
+    /// TerminalState), with the controls on a UI thread of their own.
+    /// </summary>
+    public sealed class ProgramHarness : IDisposable
+    {
+        public JournalControl JournalControl;
+        public PrinterControl PrinterControl;
+        public DisplayForm Display;
+        public Printer Printer;
+        public EFT Eft;
+        public Semaphore Semaphore;
+        public string Interface;
+
+        private static readonly Lazy<Form> UiHost = new Lazy<Form>(() =>
+        {
+            Form host = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                host = new Form();
+                var handle = host.Handle;
+                ready.Set();
+                Application.Run();
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            ready.Wait();
+            return host;
+        });
+
+        public ProgramHarness(ITerminal terminal, IConfiguration config)
+        {
+            Interface = terminal.GetTerminalAttribute().Interface;
+            terminal.Id = Interface;
+            var logging = new Logging(Interface, true);
+            UiHost.Value.InvokeOnMainThread(() =>
+            {
+                JournalControl = new JournalControl();
+                PrinterControl = new PrinterControl();
+                Display = new DisplayForm(logging);
+                UiHost.Value.Controls.Add(JournalControl);
+                UiHost.Value.Controls.Add(PrinterControl);
+                var handles = Display.Handle.ToInt64() + JournalControl.Handle.ToInt64() + PrinterControl.Handle.ToInt64();
+            });
+
+            Semaphore = new Semaphore(Interface + ".EFT");
+            Printer = new Printer(config.ReceiptOutput == ReceiptOutputEnum.integrated, PrinterControl, logging);
+            var state = (ITerminalState) Activator.CreateInstance(typeof(Form1).GetNestedType("TerminalState", BindingFlags.NonPublic));
+            Eft = new EFT(terminal, config, new Journal(Interface, JournalControl, logging), new EJournal(Interface, logging), state, logging, Semaphore);
+        }
+
+        public Task Init() => Eft.Init(new Host(), Display, Printer, "terminal", new SocketLocalCreator(), false, true, CancellationToken.None);
+
+        public string[] ReceiptLines => PrinterControl.InvokeOnMainThread(() => PrinterControl.Items.Cast<object>().Select(o => o.ToString()).ToArray());
+
+        public string[] JournalRows => JournalControl.InvokeOnMainThread(() =>
+            JournalControl.Items.Cast<ListViewItem>().Select(i => i.SubItems[i.SubItems.Count - 1].Text).ToArray());
+
+        /// <summary>
+        /// Waits until the display shows a button with this text and clicks it.
+        /// </summary>
+        public async Task Click(string text, EFTButtonPosition? position = null, int timeoutMs = 30000)
+        {
+            for (var waited = 0; waited < timeoutMs; waited += 100)
+            {
+                var clicked = Display.InvokeOnMainThread(() =>
+                {
+                    var buttons = new[] { Display.btnCustomLeft, Display.btnCustomMiddle, Display.btnCustomRight };
+                    var button = buttons.Where((b, i) => position == null || (int) position == i)
+                        .FirstOrDefault(b => Display.Visible && b.Visible && b.Text == text);
+                    button?.Button.PerformClick();
+                    return button != null;
+                });
+                if (clicked)
+                    return;
+                await Task.Delay(100);
+            }
+            throw new TimeoutException("No button " + text);
+        }
+
+        public void Dispose()
+        {
+            Eft.Dispose(true).Wait(10000);
+            UiHost.Value.InvokeOnMainThread(() =>
+            {
+                UiHost.Value.Controls.Remove(JournalControl);
+                UiHost.Value.Controls.Remove(PrinterControl);
+            });
+        }
+
+        private class Host : ITerminalHost
+        {
+            public string WorkStationID => "TEST";
+        }
+    }
+}

@@ -1,0 +1,169 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using EFTServer.Terminal;
+using EFTServer.Terminal.Demo;
+using Xunit;
+
+namespace EFTServer.Tests
+{
+    /// <summary>
+    /// The main window's jobs through EFT joined to the program's classes.
+    /// </summary>
+    [Collection("program")]
+    public class ProgramJobTests
+    {
+        private const string Spool = "/tmp/EFTServer.Tests/WinPrint/OPOS/";
+
+        private static async Task<ProgramHarness> Start(ITerminal terminal, IConfiguration config)
+        {
+            var harness = new ProgramHarness(terminal, config);
+            await harness.Init();
+            return harness;
+        }
+
+        private static string NewReceiptNumber() => Helper.BuildReceiptNumber(0, DateTime.Now.Second % 100, DateTime.Now.Millisecond * 10 % 10000);
+
+        [Fact]
+        public async Task PaymentPrintsSpoolsAndJournalsTheReceipt()
+        {
+            using (var h = await Start(new DemoTerminal(), new Configuration(null)))
+            {
+                var receipt = NewReceiptNumber();
+                var result = await h.Eft.StartPayment(h.Display, h.Printer, false, 1234, receipt, DateTime.Now, CancellationToken.None);
+
+                Assert.Equal(TransactionResultEnum.Success, result.Result);
+                Assert.Contains(h.ReceiptLines, l => l.Contains("12.34 EUR"));
+                Assert.NotEmpty(Directory.GetFiles(Spool, "tr" + receipt + ".*"));
+                Assert.Contains(h.JournalRows, r => r.StartsWith("Payment " + receipt));
+                Assert.Contains("Result: OK", h.JournalRows);
+
+                var journal = KnownPaths.TerminalLogsPath(h.Interface);
+                var written = JournalTransaction.Load(journal, DateTime.Today, DateTime.Today).Last(t => t.ReceiptNumber == receipt);
+                Assert.Equal(JRNL_TransactionType.TT_PAYMENT, written.Type);
+                Assert.Equal(1234, written.AmountInCents);
+                Assert.StartsWith("OK", written.Result.Result);
+                Assert.Contains(written.Receipts.SelectMany(r => r.Item2), l => l.Value.Contains("12.34 EUR"));
+                Assert.DoesNotContain(JournalTransaction.Load(journal, DateTime.Today.AddDays(-60), DateTime.Today.AddDays(-30)), t => t.ReceiptNumber == receipt);
+            }
+        }
+
+        [Fact]
+        public async Task ReprintAndSummaryReportOpenTheNextShift()
+        {
+            var config = new Configuration(null) { ShiftNumber = 7 };
+            using (var h = await Start(new DemoTerminal(), config))
+            {
+                var reprint = await h.Eft.Reprint(h.Display, h.Printer, NewReceiptNumber(), DateTime.Now, CancellationToken.None);
+                Assert.Equal(TransactionResultEnum.Success, reprint.Result);
+                Assert.NotEmpty(h.ReceiptLines);
+                Assert.Contains(h.JournalRows, r => r == "Reprint");
+
+                var report = await h.Eft.PrintSummaryReport(h.Display, h.Printer, NewReceiptNumber(), null, DateTime.Now, CancellationToken.None);
+                Assert.Equal(TransactionResultEnum.Success, report.Result);
+                Assert.Contains(h.JournalRows, r => r == "Summary report");
+                Assert.True(config.ShiftReconciliated);
+                Assert.Equal(7, config.ShiftNumber);
+
+                var busy = h.Eft.StartPayment(h.Display, h.Printer, false, 100, NewReceiptNumber(), DateTime.Now, CancellationToken.None);
+                await Task.Delay(500);
+                var refused = await h.Eft.StartRefund(h.Display, h.Printer, false, 100, NewReceiptNumber(), DateTime.Now, CancellationToken.None);
+                Assert.Equal(TransactionResultEnum.Busy, refused.Result);
+                Assert.Equal(TransactionResultEnum.Success, (await busy).Result);
+                Assert.Equal(8, config.ShiftNumber);
+                Assert.False(config.ShiftReconciliated);
+            }
+        }
+
+        [Fact]
+        public async Task AnInterruptedPaymentIsReprintedByTheNextTransaction()
+        {
+            using (var h = await Start(new DemoTerminal(), new Configuration(null)))
+            {
+                var interrupted = Helper.BuildReceiptNumber(0, 99, DateTime.Now.Millisecond);
+                h.Semaphore.Create(interrupted);
+                var result = await h.Eft.StartPayment(h.Display, h.Printer, false, 500, NewReceiptNumber(), DateTime.Now, CancellationToken.None);
+
+                Assert.Equal(TransactionResultEnum.Success, result.Result);
+                var journal = JournalTransaction.Load(KnownPaths.TerminalLogsPath(h.Interface), DateTime.Today, DateTime.Today).ToList();
+                var reprint = journal.FindLastIndex(t => t.Type == JRNL_TransactionType.TT_REPRINT && t.ReceiptNumber == interrupted);
+                Assert.True(reprint >= 0 && reprint < journal.FindLastIndex(t => t.ReceiptNumber == result.ReceiptNumber));
+                Assert.False(h.Semaphore.IsSet());
+            }
+        }
+
+        [Fact]
+        public async Task AnUnknownResultAsksForManualApproval()
+        {
+            using (var h = await Start(new Terminal.Test.TestTerminal(), new Terminal.Test.Configuration(null)))
+            {
+                var receipt = NewReceiptNumber();
+                var payment = h.Eft.StartPayment(h.Display, h.Printer, false, 250, receipt, DateTime.Now, CancellationToken.None);
+                await h.Click("OK");
+                await h.Click("Unknown");
+                await h.Click(ConfigRes.DlgYes, EFTButtonPosition.Middle);
+                var result = await payment;
+
+                Assert.Equal(TransactionResultEnum.Success, result.Result);
+                Assert.Equal(ConfigRes.ManuallyApproved, result.Message);
+                Assert.Contains("Manually approved", h.ReceiptLines);
+            }
+        }
+
+        [Fact]
+        public async Task AJobTheTerminalLacksIsNotSupported()
+        {
+            using (var h = await Start(new Terminal.Dummy.DummyTerminal(), new Terminal.Dummy.Configuration(null)))
+            {
+                var result = await h.Eft.PrintSummaryReport(h.Display, h.Printer, NewReceiptNumber(), null, DateTime.Now, CancellationToken.None);
+                Assert.Equal(TransactionResultEnum.Aborted, result.Result);
+                Assert.Equal(ConfigRes.MethodNotSupported, result.Message);
+            }
+        }
+    }
+
+    public class ProgramPartsTests
+    {
+        [Fact]
+        public void TerminalHelperKnowsTheBuiltInTerminals()
+        {
+            foreach (var name in new[] { "Dummy", "Demo", "Test", "CyviVia" })
+                Assert.Equal(name, TerminalHelper.CreateTerminal(name).GetTerminalAttribute().Interface);
+            Assert.Equal(typeof(Configuration), TerminalHelper.GetTerminalConfigType("Demo"));
+            Assert.Null(TerminalHelper.CreateTerminal("NoSuchTerminal"));
+            Assert.Null(TerminalHelper.CreateTerminal(null));
+        }
+
+        [Fact]
+        public void LoadConfigReadsBackWhatSaveWrote()
+        {
+            var config = Tools.LoadConfig("Test", typeof(Terminal.Test.Configuration));
+            config.ShiftNumber = 42;
+            config.ReceiptOutput = ReceiptOutputEnum.separate;
+            config.Save(new Terminal.Test.TestTerminal { Id = "Till 3" });
+
+            var again = Tools.LoadConfig("Test", typeof(Terminal.Test.Configuration));
+            Assert.Equal(42, again.ShiftNumber);
+            Assert.Equal(ReceiptOutputEnum.separate, again.ReceiptOutput);
+            Assert.Equal("Test", Tools.GetTerminals()["Till 3"]);
+        }
+
+        [Theory]
+        [InlineData("", 0)]
+        [InlineData("abc", 0)]
+        [InlineData("-1", 0)]
+        [InlineData("12,34", 1234)]
+        public void PaymentFormGivesTheAmountInCents(string text, int cents)
+        {
+            using (var form = new FormPayment())
+            {
+                form.Show();
+                form.Controls.OfType<System.Windows.Forms.TextBox>().Single().Text = text;
+                ((System.Windows.Forms.Button) form.AcceptButton).PerformClick();
+                Assert.Equal(cents, form.Amount);
+            }
+        }
+    }
+}
