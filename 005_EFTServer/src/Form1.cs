@@ -275,6 +275,11 @@ namespace EFTServer
 				Hide();
 				e.Cancel = true;
 			}
+			else
+			{
+				// The tray icon goes with the program; under Mono a visible one keeps the process alive.
+				notifyIcon1.Visible = false;
+			}
 		}
 
 		private void NotifyIcon1_Click(object sender, EventArgs e)
