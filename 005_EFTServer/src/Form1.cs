@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -551,7 +552,7 @@ namespace EFTServer
 			{
 				client.DownloadProgressChanged += (s, e) => { onProgress?.Invoke(e.ProgressPercentage, 110); };
 
-				await client.DownloadFileTaskAsync("https://download.example/EFTServer/EFTServer.exe", tempFile);
+				await client.DownloadFileTaskAsync(ConfigurationManager.AppSettings["UpdateUrl"] ?? "https://download.example/EFTServer/EFTServer.exe", tempFile);
 			}
 
 			var fileInfo = new FileInfo(tempFile);

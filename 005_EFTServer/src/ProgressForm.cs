@@ -34,16 +34,18 @@ namespace EFTServer
             cancel.Click += (s, e) => cts.Cancel();
             Shown += async (s, e) =>
             {
+                var result = DialogResult.Abort;
                 try
                 {
                     await work(cts.Token, SetState, SetProgress);
-                    DialogResult = cts.IsCancellationRequested ? DialogResult.Abort : DialogResult.OK;
+                    result = cts.IsCancellationRequested ? DialogResult.Abort : DialogResult.OK;
                 }
                 catch (Exception ex)
                 {
                     Logging.WriteToMainLog($"{title}: {ex.Message}");
-                    DialogResult = DialogResult.Abort;
                 }
+                // Posted, so that the dialog's message loop wakes up to close it.
+                BeginInvoke((Action) (() => DialogResult = result));
             };
         }
 

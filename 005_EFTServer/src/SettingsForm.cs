@@ -19,6 +19,7 @@ namespace EFTServer
         private readonly IConfiguration _configuration;
         private readonly ComboBox _kind = new ComboBox { Left = 110, Top = 12, Width = 262, DropDownStyle = ComboBoxStyle.DropDownList };
         private readonly TextBox _name = new TextBox { Left = 110, Top = 40, Width = 262 };
+        private string _shownKind;
         private readonly PropertyGrid _grid = new PropertyGrid { Left = 12, Top = 70, Width = 360, Height = 300, ToolbarVisible = false };
 
         public SettingsForm(string terminalId, string terminalInterface, IConfiguration configuration)
@@ -29,7 +30,13 @@ namespace EFTServer
             _savedConfiguration = Serialize(configuration);
             Text = "Settings";
             _kind.Items.AddRange(TerminalHelper.Terminals.Select(t => (object) t.Interface).ToArray());
-            _kind.SelectedIndexChanged += (s, e) => SelectKind((string) _kind.SelectedItem);
+            _kind.SelectedIndexChanged += (s, e) =>
+            {
+                // A device still named after its kind takes the name of the new kind.
+                if (NewConfiguration != null && _name.Text == _shownKind)
+                    _name.Text = NewInterfaceName;
+                SelectKind(_shownKind = NewInterfaceName);
+            };
             _kind.SelectedItem = terminalInterface;
             _name.Text = terminalId;
             var ok = new Button { Text = "OK", Left = 216, Top = 378, DialogResult = DialogResult.OK };

@@ -7,6 +7,8 @@ using System.Windows.Forms;
 using EFTServer.Terminal;
 using ZenroNo;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EFTServer.Tests
 {
     /// <summary>
@@ -24,7 +26,7 @@ namespace EFTServer.Tests
         public Semaphore Semaphore;
         public string Interface;
 
-        private static readonly Lazy<Form> UiHost = new Lazy<Form>(() =>
+        internal static readonly Lazy<Form> UiHost = new Lazy<Form>(() =>
         {
             Form host = null;
             var ready = new ManualResetEventSlim();
