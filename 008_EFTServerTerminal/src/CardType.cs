@@ -62,6 +62,8 @@ namespace EFTServer.Terminal
         Giftcard = 66,
         GenericCreditCard = 67,
         Payconiq = 68,
+        VisaDebit = 69,
+        MastercardDebit = 70,
 
         #endregion
 

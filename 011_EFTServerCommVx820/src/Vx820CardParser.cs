@@ -10,52 +10,52 @@ namespace EFTServer.Comm.Vx820
             switch (cardCircuit)
             {
                 case "AMEX":
-                    result = CardType.Amex;
+                    result = CardType.CreditAMEX;
                     break;
                 case "VISA":
-                    result = CardType.Visa;
+                    result = CardType.CreditVISA;
                     break;
                 case "CMFC":
                     result = CardType.Comfort;
                     break;
                 case "JCB":
-                    result = CardType.JCB;
+                    result = CardType.CreditJCB;
                     break;
                 case "MAES":
-                    result = CardType.Maestro;
+                    result = CardType.CreditEDCMAESTRO;
                     break;
                 case "ECMC":
-                    result = CardType.Mastercard;
+                    result = CardType.CreditMASTER;
                     break;
                 case "PRLI":
-                    result = CardType.Primeline;
+                    result = CardType.PrimeLine;
                     break;
                 case "VPAY":
-                    result = CardType.V_pay;
+                    result = CardType.VPay;
                     break;
                 case "BANK":
-                    result = CardType.Bank;
+                    result = CardType.GenericDebitCard;
                     break;
                 case "EPWS":
                     result = CardType.EPWS;
                     break;
                 case "DINS":
-                    result = CardType.diners;
+                    result = CardType.CreditDINERS;
                     break;
                 case "CUP":
                     result = CardType.CUP;
                     break;
                 case "BASI":
-                    result = CardType.Basic_card;
+                    result = CardType.BasicCard;
                     break;
                 case "CCV":
-                    result = CardType.CCV_card;
+                    result = CardType.CCVCard;
                     break;
                 case "COMP":
-                    result = CardType.Company_card;
+                    result = CardType.CompanyCards;
                     break;
                 case "EQUE":
-                    result = CardType.Equen_WL;
+                    result = CardType.EquensWL;
                     break;
                 case "YOUR":
                     result = CardType.Yourgift;
@@ -64,13 +64,13 @@ namespace EFTServer.Comm.Vx820
                     result = CardType.Giftcard;
                     break;
                 case "MP01":
-                    result = CardType.MP01;
+                    result = CardType.Payconiq;
                     break;
                 case "VIDB":
-                    result = CardType.Visa_Debit;
+                    result = CardType.VisaDebit;
                     break;
                 case "MCDB":
-                    result = CardType.Visa_Debit;
+                    result = CardType.MastercardDebit;
                     break;
                 default:
                     result = CardType.Unknown;

@@ -34,7 +34,7 @@ namespace EFTServer.Terminal.Vx820
 		/// <summary>
 		/// Initializes a new instance of the <see cref="Configuration"/> class
 		/// </summary>
-		public Configuration() : base(null, ReceiptOutputEnum.None, true, "NL", CurrencyEnum.Euro, "99999") {
+		public Configuration() : base(null, ReceiptOutputEnum.integrated, true, "NL", CurrencyEnum.EUR, "99999") {
 			// Parameterless constructor for XML deserialization; it fills the same defaults as the
 			// optional arguments of the other constructor, so a missing element keeps them.
 			Address = "0.0.0.0";
@@ -48,7 +48,7 @@ namespace EFTServer.Terminal.Vx820
 		/// <summary>
 		/// Initializes a new instance of the <see cref="Configuration"/> class
 		/// </summary>
-		public Configuration(Action<ITerminal, IConfiguration> save, int requestId, string address = "0.0.0.0", int port = 4100, int listeningPort = 4102, ReceiptOutputEnum receiptOutput = ReceiptOutputEnum.None, bool logging = true, string languageCode = "NL", CurrencyEnum currency = CurrencyEnum.Euro, string password = "99999") : base(save, receiptOutput, logging, languageCode, currency, password) {
+		public Configuration(Action<ITerminal, IConfiguration> save, int requestId, string address = "0.0.0.0", int port = 4100, int listeningPort = 4102, ReceiptOutputEnum receiptOutput = ReceiptOutputEnum.integrated, bool logging = true, string languageCode = "NL", CurrencyEnum currency = CurrencyEnum.EUR, string password = "99999") : base(save, receiptOutput, logging, languageCode, currency, password) {
 			Address = address;
 			Port = port;
 			ListeningPort = listeningPort;

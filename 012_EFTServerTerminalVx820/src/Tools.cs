@@ -1,5 +1,5 @@
 using EFTServer.Comm.Vx820.Commands;
-using EFTServer.Comm.Vx820.Commands.DeviceRequest;
+using DeviceRequestOutput = EFTServer.Comm.Vx820.Commands.DeviceRequest.DeviceRequestOutput;
 using System.Collections.Generic;
 
 namespace EFTServer.Terminal.Vx820
@@ -19,11 +19,11 @@ namespace EFTServer.Terminal.Vx820
 				return (TransactionResultEnum.Aborted, string.Concat(ConfigRes.TransactionAborted, message == null ? null : Helper.Prepend(message, "\r\n\r\n" + ConfigRes.DeviceErrorCode + ":\r\n")));
 			}
 			switch (result) {
-			case OverallResult.Successful:
+			case OverallResult.Success:
 				return (TransactionResultEnum.Success, null);
 			case OverallResult.Aborted:
 				return (TransactionResultEnum.Aborted, string.Concat(ConfigRes.TransactionAborted, message == null ? null : Helper.Prepend(message, "\r\n\r\n" + ConfigRes.DeviceErrorCode + ":\r\n")));
-			case OverallResult.Rejected:
+			case OverallResult.Failure:
 				return (TransactionResultEnum.Failed, string.Concat(ConfigRes.TransactionFailed, message == null ? null : Helper.Prepend(message, "\r\n\r\n" + ConfigRes.DeviceErrorCode + ":\r\n")));
 			// Any result value not listed counts as aborted rather than failed.
 			default:
@@ -48,10 +48,10 @@ namespace EFTServer.Terminal.Vx820
 			// A merchant ticket type overrides the given receipt type, so the signature check
 			// below affects only customer receipts.
 			if (output.TicketType == "MerchantReceipt") {
-				receiptType = signature ? ReceiptType.MerchantReceitSignature : ReceiptType.MerchantReceipt;
+				receiptType = signature ? ReceiptType.MerchantReceiptSignature : ReceiptType.MerchantReceipt;
 			}
 			if (receiptType == ReceiptType.CustomerReceipt && signature) {
-				receiptType = ReceiptType.CustomerReceipSignature;
+				receiptType = ReceiptType.CustomerReceiptSignature;
 			}
 			return new EFTReceipt(receiptNumber, receiptType, lines, true);
 		}

@@ -134,11 +134,17 @@ namespace EFTServer.Tests
             var terminal = new ShiftRecorder();
             var config = new Configuration(null) { ShiftNumber = 5 };
             using (var h = new ProgramHarness(terminal, config))
-            using (var dialog = new ReconciliationForm(config.ShiftNumber))
             {
                 await h.Init();
-                dialog.Controls.OfType<NumericUpDown>().Single().Value = 2;
-                var result = await h.Eft.PrintSummaryReport(h.Display, h.Printer, "1", dialog.ShiftNumber, DateTime.Now, CancellationToken.None);
+                var shift = Ui.InvokeOnMainThread(() =>
+                {
+                    using (var dialog = new ReconciliationForm(config.ShiftNumber))
+                    {
+                        dialog.Controls.OfType<NumericUpDown>().Single().Value = 2;
+                        return dialog.ShiftNumber;
+                    }
+                });
+                var result = await h.Eft.PrintSummaryReport(h.Display, h.Printer, "1", shift, DateTime.Now, CancellationToken.None);
 
                 Assert.Equal(TransactionResultEnum.Success, result.Result);
                 Assert.Equal(2, terminal.Bucket.ShiftNumber);

@@ -104,6 +104,42 @@ namespace EFTServer.Tests
             });
         }
 
+        /// <summary>
+        /// Starts a stand-in program of stubs/ from the output folder and waits until it listens
+        /// on the port.
+        /// </summary>
+        public static System.Diagnostics.Process StartStub(string exe, int port, string arguments)
+        {
+            var folder = System.IO.Path.GetDirectoryName(typeof(ProgramHarness).Assembly.Location);
+            var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"{exe} {arguments}")
+                { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true });
+            for (var tries = 0; tries < 100; tries++)
+            {
+                try
+                {
+                    using (new System.Net.Sockets.TcpClient("127.0.0.1", port))
+                        return process;
+                }
+                catch (System.Net.Sockets.SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            process.Kill();
+            throw new TimeoutException(exe + " does not listen on " + port);
+        }
+
+        /// <summary>
+        /// A plug-in's terminal and configuration as the program loads them, by interface name.
+        /// </summary>
+        public static (ITerminal, IConfiguration) Plugin(string name, params (string Property, object Value)[] settings)
+        {
+            var config = (IConfiguration) Activator.CreateInstance(TerminalHelper.GetTerminalConfigType(name));
+            foreach (var (property, value) in settings)
+                config.GetType().GetProperty(property).SetValue(config, value);
+            return (TerminalHelper.CreateTerminal(name), config);
+        }
+
         private class Host : ITerminalHost
         {
             public string WorkStationID => "TEST";

@@ -157,13 +157,17 @@ namespace EFTServer.Tests
         [InlineData("12,34", 1234)]
         public void PaymentFormGivesTheAmountInCents(string text, int cents)
         {
-            using (var form = new FormPayment())
+            // On the program's UI thread, as Mono's Windows Forms wants one.
+            Assert.Equal(cents, ProgramHarness.UiHost.Value.InvokeOnMainThread(() =>
             {
-                form.Show();
-                form.Controls.OfType<System.Windows.Forms.TextBox>().Single().Text = text;
-                ((System.Windows.Forms.Button) form.AcceptButton).PerformClick();
-                Assert.Equal(cents, form.Amount);
-            }
+                using (var form = new FormPayment())
+                {
+                    form.Show();
+                    form.Controls.OfType<System.Windows.Forms.TextBox>().Single().Text = text;
+                    ((System.Windows.Forms.Button) form.AcceptButton).PerformClick();
+                    return form.Amount;
+                }
+            }));
         }
     }
 }
