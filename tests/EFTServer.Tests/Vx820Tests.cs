@@ -13,11 +13,17 @@ namespace EFTServer.Tests
     /// above 100.00 are declined).
     /// </summary>
     [Collection("program")]
-    public class Vx820Tests : IDisposable
+    public class Vx820Tests : IClassFixture<Vx820Tests.Device>
     {
-        private readonly Process _device = ProgramHarness.StartStub("Vx820Device.exe", 14100, "14100 14102 100");
+        /// <summary>
+        /// One device for the class; only successful payments change what it holds.
+        /// </summary>
+        public class Device : IDisposable
+        {
+            private readonly Process _process = ProgramHarness.StartStub("Vx820Device.exe", 14100, "14100 14102 100");
 
-        public void Dispose() => _device.Kill();
+            public void Dispose() => _process.Kill();
+        }
 
         private static async Task<ProgramHarness> Start()
         {
