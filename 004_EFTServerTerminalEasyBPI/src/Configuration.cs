@@ -41,13 +41,13 @@ namespace EFTServer.Terminal.EasyBPI
         /// This is the parameterless constructor that XmlSerializer uses. It has no save callback
         /// and uses the same defaults as the other constructor, including COM1.
         /// </summary>
-        public Configuration() : base(null, ReceiptOutputEnum.Both, true, "NL", CurrencyEnum.EUR, "99999")
+        public Configuration() : base(null, ReceiptOutputEnum.integrated, true, "NL", CurrencyEnum.EUR, "99999")
         {
             SerialPort = SerialPort.COM1;
         }
 
 
-        public Configuration(Action<ITerminal, IConfiguration> save, SerialPort serialPort = SerialPort.COM1, ReceiptOutputEnum receiptOutput = ReceiptOutputEnum.Both, bool logging = true, string languageCode = "NL", CurrencyEnum currency = CurrencyEnum.EUR, string password = "99999")
+        public Configuration(Action<ITerminal, IConfiguration> save, SerialPort serialPort = SerialPort.COM1, ReceiptOutputEnum receiptOutput = ReceiptOutputEnum.integrated, bool logging = true, string languageCode = "NL", CurrencyEnum currency = CurrencyEnum.EUR, string password = "99999")
             : base(save, receiptOutput, logging, languageCode, currency, password)
         {
             SerialPort = serialPort;

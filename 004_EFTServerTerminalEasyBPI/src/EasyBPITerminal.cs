@@ -11,7 +11,7 @@ namespace EFTServer.Terminal.EasyBPI
     /// Registers this terminal under the name "EasyBPI" for payment, reconciliation and reprint.
     /// Refund and the reconciliation report throw.
     /// </summary>
-    [EFTTerminalAttribute("EasyBPI", TerminalType.USB, TerminalSupport.Payment | TerminalSupport.Reconciliation | TerminalSupport.Reprint)]
+    [EFTTerminalAttribute("EasyBPI", TerminalType.Gekoppeld, TerminalSupport.Payment | TerminalSupport.Reconciliation | TerminalSupport.Reprint)]
     public class EasyBPITerminal : ITerminal, IDisposable
     {
         #region Private fields
@@ -30,7 +30,7 @@ namespace EFTServer.Terminal.EasyBPI
         /// </summary>
         private void OnPrintMerchantReceipt(IEnumerable<string> lines)
         {
-            var receipt = new EFTReceipt(_receiptNumber, ReceiptType.Copy, lines.Select(l => new PrintLine(l)), true);
+            var receipt = new EFTReceipt(_receiptNumber, ReceiptType.MerchantReceipt, lines.Select(l => new PrintLine(l)), true);
 
             OnPrintReceipt?.Invoke(this, receipt);
 
@@ -44,13 +44,13 @@ namespace EFTServer.Terminal.EasyBPI
         /// </summary>
         private void OnPrintCustomerReceipt(IEnumerable<string> lines)
         {
-            var receiptType = ReceiptType.CutomerCopy;
+            var receiptType = ReceiptType.CustomerReceipt;
 
             if (_receiptNumber == "REPRINT")
-                receiptType = ReceiptType.CutomerCopy;
+                receiptType = ReceiptType.CustomerReceipt;
 
             if (_receiptNumber == "RECON")
-                receiptType = ReceiptType.Copy;
+                receiptType = ReceiptType.MerchantReceipt;
 
             var receipt = new EFTReceipt(_receiptNumber, receiptType, lines.Select(l => new PrintLine(l)), true);
 
@@ -122,7 +122,7 @@ namespace EFTServer.Terminal.EasyBPI
                 _easyBPILib = new EasyBPILib(OnLogLine, settings.EasyBPIHost, settings.Directory, settings.IP,settings.Port, (int) _configuration.SerialPort, _configuration.Logging, socketCreator);
                 // Keeps the latest terminal text so a failed payment can report it. Every display
                 // message shows a cancel button.
-                _easyBPILib.OnDisplayText += text => { _lastMessage = text; OnDisplayMessage?.Invoke(this, text, null, new [] { new EFTButton(EFTButtonPosition.Bottom, ConfigRes.DlgCancel, _ => Abort(), 180) }); };
+                _easyBPILib.OnDisplayText += text => { _lastMessage = text; OnDisplayMessage?.Invoke(this, text, null, new [] { new EFTButton(EFTButtonPosition.Middle, ConfigRes.DlgCancel, _ => Abort(), 180) }); };
                 _easyBPILib.OnPrintCustomerReceipt += OnPrintCustomerReceipt;
                 _easyBPILib.OnPrintMerchantReceipt += OnPrintMerchantReceipt;
 
@@ -305,7 +305,7 @@ namespace EFTServer.Terminal.EasyBPI
 
                 using (token.Register(Abort))
                 {
-                    OnDisplayMessage?.Invoke(this, ConfigRes.MSG_BUSY_WITH_PAYMENT, null, new [] { new EFTButton(EFTButtonPosition.Bottom, ConfigRes.DlgCancel, _ => Abort(), 180) });
+                    OnDisplayMessage?.Invoke(this, ConfigRes.MSG_BUSY_WITH_PAYMENT, null, new [] { new EFTButton(EFTButtonPosition.Middle, ConfigRes.DlgCancel, _ => Abort(), 180) });
 
                     // Set before sending, so receipts printed during the payment carry the
                     // bucket's receipt number. It is cleared in the finally block.
