@@ -11,8 +11,8 @@ namespace EFTServer.Terminal.Adyen
   using System.Threading;
   using cp_comm;
 
-  [EFTTerminal("Adyen", TerminalType.Terminal, 
-    TerminalSupport.Payment | TerminalSupport.Receipt | TerminalSupport.Reconsiliation |TerminalSupport.Reprint| TerminalSupport.Refund| TerminalSupport.Journal|TerminalSupport.EJournal)]
+  [EFTTerminal("Adyen", TerminalType.Gekoppeld, 
+    TerminalSupport.Payment | TerminalSupport.Reprint | TerminalSupport.Refund | TerminalSupport.TerminalInfo)]
   public class AdyenTerminal : ITerminal
   {
     private AdyenPosLibrary _adyen;
@@ -211,11 +211,11 @@ namespace EFTServer.Terminal.Adyen
           // unless that default is PROVIDER_DONE or DELETED.
           Enum.TryParse(storeReport.GetState(), out state);
 
-          var result = TransactionResultEnum.ERROR;
+          var result = TransactionResultEnum.Failed;
           if (state == TenderState.PROVIDER_DONE)
-            result = TransactionResultEnum.APPROVED;
+            result = TransactionResultEnum.Success;
           if (state == TenderState.DELETED)
-            result = TransactionResultEnum.ABORTED;
+            result = TransactionResultEnum.Aborted;
 
           // GetAmount takes the currency as a ref object, so it has to be boxed first; the
           // configured currency is passed in.
@@ -230,7 +230,7 @@ namespace EFTServer.Terminal.Adyen
         WriteToLog("Reprint Exception: " + ex?.Message, ex);
         // Any failure, including a cancellation through the token, is reported as ERROR with the
         // bucket's receipt number and no amount.
-        return new TransactionResult(TransactionResultEnum.ERROR, ex.Message, bucket.ReceiptNumber);
+        return new TransactionResult(TransactionResultEnum.Failed, ex.Message, bucket.ReceiptNumber);
       }
       finally 
       {
@@ -271,17 +271,17 @@ namespace EFTServer.Terminal.Adyen
             var ex = exception.Flatten().InnerException;
             WriteToLog("SendPayment AggregateException: " + ex?.Message, exception);
             var status = ex?.Message;
-            return new TransactionResult(TransactionResultEnum.ABORTED, status, bucket.ReceiptNumber, amountInCents);
+            return new TransactionResult(TransactionResultEnum.Aborted, status, bucket.ReceiptNumber, amountInCents);
           }
           catch (Exception ex)
           {
             WriteToLog("SendPayment Exception: " + ex?.Message, ex);
-            return new TransactionResult(TransactionResultEnum.ABORTED, ex.Message, bucket.ReceiptNumber, amountInCents);
+            return new TransactionResult(TransactionResultEnum.Aborted, ex.Message, bucket.ReceiptNumber, amountInCents);
           }
 
           // The cancel button only cancels the current _transaction; once the finally clears it,
           // pressing cancel has no effect.
-          var abortButton = new EFTButton(EFTButtonPosition.BOTTOM_MIDDLE, ConfigRes.DlgCancel, _ => { Abort(); });
+          var abortButton = new EFTButton(EFTButtonPosition.Middle, ConfigRes.DlgCancel, _ => { Abort(); });
           OnDisplayMessage?.Invoke(this, ConfigRes.MSG_BUSY_WITH_PAYMENT, null, abortButton);
 
           return await ProcessTransaction(_transaction, amountInCents, bucket.ReceiptNumber).ConfigureAwait(false);
@@ -317,15 +317,15 @@ namespace EFTServer.Terminal.Adyen
           {
             var ex = exception.Flatten().InnerException;
             WriteToLog("Refund AggregateException: " + ex?.Message, ex);
-            return new TransactionResult(TransactionResultEnum.ABORTED, ex?.Message, bucket.ReceiptNumber, amountInCents);
+            return new TransactionResult(TransactionResultEnum.Aborted, ex?.Message, bucket.ReceiptNumber, amountInCents);
           }
           catch (Exception ex)
           {
             WriteToLog("Refund Exception: " + ex?.Message, ex);
-            return new TransactionResult(TransactionResultEnum.ERROR, ex.Message, bucket.ReceiptNumber, amountInCents);
+            return new TransactionResult(TransactionResultEnum.Failed, ex.Message, bucket.ReceiptNumber, amountInCents);
           }
 
-          var abortButton = new EFTButton(EFTButtonPosition.BOTTOM_MIDDLE, ConfigRes.DlgCancel, _ => { Abort(); });
+          var abortButton = new EFTButton(EFTButtonPosition.Middle, ConfigRes.DlgCancel, _ => { Abort(); });
           OnDisplayMessage?.Invoke(this, ConfigRes.MSG_BUSY_WITH_REFUND, null, abortButton);
 
           return await ProcessTransaction(_transaction, amountInCents, bucket.ReceiptNumber).ConfigureAwait(false);
@@ -385,10 +385,10 @@ namespace EFTServer.Terminal.Adyen
     private async Task<TransactionResult> ProcessTransaction(AdyenPosTransaction transaction, int amountInCents, string receiptNumber)
     {
       if (transaction == null)
-        return new TransactionResult(TransactionResultEnum.ABORTED, "Aborted", receiptNumber, amountInCents);
+        return new TransactionResult(TransactionResultEnum.Aborted, "Aborted", receiptNumber, amountInCents);
 
       var additionalData = new Dictionary<string, string>();
-      var result = TransactionResultEnum.ERROR;
+      var result = TransactionResultEnum.Failed;
       var message = ConfigRes.TransactionFailed;
       // The completion event is the only thing that ends the wait below; if OnCompleted never
       // fires, this method never returns.
@@ -407,7 +407,7 @@ namespace EFTServer.Terminal.Adyen
 
       transaction.OnProgress += progress =>
         {
-          var abortButton = new EFTButton(EFTButtonPosition.BOTTOM_MIDDLE, ConfigRes.DlgCancel, _ => { Abort(); });
+          var abortButton = new EFTButton(EFTButtonPosition.Middle, ConfigRes.DlgCancel, _ => { Abort(); });
           OnDisplayMessage?.Invoke(this, Translate(progress.TenderState), null, abortButton);
 
           // Payload keys from progress, signature and completion events all collect in one
@@ -428,11 +428,11 @@ namespace EFTServer.Terminal.Adyen
             image = Tools.ImageFromByteArray(bytes);
           }
 
-          var abortButton = new EFTButton(EFTButtonPosition.BOTTOM_MIDDLE, ConfigRes.DlgCancel, __ => { Abort(); });
+          var abortButton = new EFTButton(EFTButtonPosition.Middle, ConfigRes.DlgCancel, __ => { Abort(); });
           // The three buttons send REJECT, REPEAT or ACCEPT on a separate thread, then replace the
           // prompt with only the cancel button.
           OnDisplayMessage?.Invoke(this, Translate(progress.TenderState), image,
-            new EFTButton(EFTButtonPosition.BOTTOM_MIDDLE, AdyenRes.Decline, _ =>
+            new EFTButton(EFTButtonPosition.Middle, AdyenRes.Decline, _ =>
             {
               new Thread(() =>
               {
@@ -440,7 +440,7 @@ namespace EFTServer.Terminal.Adyen
               }).Start();
               OnDisplayMessage?.Invoke(this, "", null, abortButton);
             }, 180, false, false),
-            new EFTButton(EFTButtonPosition.BOTTOM_LEFT, AdyenRes.Retry, _ =>
+            new EFTButton(EFTButtonPosition.Left, AdyenRes.Retry, _ =>
             {
               new Thread(() =>
               {
@@ -448,7 +448,7 @@ namespace EFTServer.Terminal.Adyen
               }).Start();
               OnDisplayMessage?.Invoke(this, "", null, abortButton);
             }, 0, false, true),
-            new EFTButton(EFTButtonPosition.TOP_RIGHT, AdyenRes.Approve, _ =>
+            new EFTButton(EFTButtonPosition.Right, AdyenRes.Approve, _ =>
             {
               new Thread(() =>
               {
@@ -467,11 +467,11 @@ namespace EFTServer.Terminal.Adyen
 
           // Any final state other than PROVIDER_DONE or DELETED counts as ERROR, the same mapping
           // that SendReprint uses.
-          result = TransactionResultEnum.ERROR;
+          result = TransactionResultEnum.Failed;
           if (progress.TenderState == TenderState.PROVIDER_DONE)
-            result = TransactionResultEnum.APPROVED;
+            result = TransactionResultEnum.Success;
           if (progress.TenderState == TenderState.DELETED)
-            result = TransactionResultEnum.ABORTED;
+            result = TransactionResultEnum.Aborted;
 
           Tools.AddRange(additionalData,
             progress.Payload);
@@ -484,7 +484,7 @@ namespace EFTServer.Terminal.Adyen
       // 999999 is kept as the card type unless the transaction is approved.
       var cardType = (CardType) 999999;
 
-      if (result == TransactionResultEnum.APPROVED)
+      if (result == TransactionResultEnum.Success)
       {
         var AID = additionalData.ContainsKey("AID") ? additionalData["AID"] : "";
         var cardTypeString = additionalData.ContainsKey("cardType") ? additionalData["cardType"] : "";

@@ -56,7 +56,7 @@ namespace EFTServer.Terminal.Adyen
     /// This parameterless constructor is there for XmlSerializer; it sets the same defaults as the
     /// optional arguments below, with no save callback.
     /// </summary>
-    public Configuration() : base(null, ReceiptOutputEnum.Application, true, "NL", CurrencyEnum.Euro, "99999")
+    public Configuration() : base(null, ReceiptOutputEnum.integrated, true, "NL", CurrencyEnum.EUR, "99999")
     {
       Address = "0.0.0.0";
       Merchant = "";
@@ -65,7 +65,7 @@ namespace EFTServer.Terminal.Adyen
       Store = "";
     }
 
-    public Configuration(Action<ITerminal, IConfiguration> save, string address = "0.0.0.0", string merchant = "", string adyenUsername = "", string adyenPassword = "", string store = "", ReceiptOutputEnum receiptOutput = ReceiptOutputEnum.Application, bool logging = true, string languageCode = "NL", CurrencyEnum currency = CurrencyEnum.Euro, string password = "99999") : base(save, receiptOutput, logging, languageCode, currency, password)
+    public Configuration(Action<ITerminal, IConfiguration> save, string address = "0.0.0.0", string merchant = "", string adyenUsername = "", string adyenPassword = "", string store = "", ReceiptOutputEnum receiptOutput = ReceiptOutputEnum.integrated, bool logging = true, string languageCode = "NL", CurrencyEnum currency = CurrencyEnum.EUR, string password = "99999") : base(save, receiptOutput, logging, languageCode, currency, password)
     {
       Address = address;
       Merchant = merchant;

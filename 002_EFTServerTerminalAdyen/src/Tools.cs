@@ -12,7 +12,7 @@ namespace EFTServer.Terminal.Adyen
         /// <summary>
         /// Parses receipts to new format
         /// </summary>
-        public static IEnumerable<EFTReceipt> ParseReceipts(this EFTServer.Comm.Adyen.AdyenPosReceipts receipts, string receiptNumber)
+        public static IEnumerable<EFTReceipt> ParseReceipts(this EFTServer.Comm.Adyen.AdyenPosReceipts receipts, string receiptNumber = null)
         {
             var cardHolder = receipts.GetCardHolderReceipt();
             var cardHolderLines = new List<PrintLine>();
@@ -34,11 +34,11 @@ namespace EFTServer.Terminal.Adyen
             {
                 // Only the customer receipt gets true for the last argument; both receipts share
                 // the same receiptNumber.
-                rs.Add(new EFTReceipt(receiptNumber, ReceiptType.Customer, cardHolderLines, true));
+                rs.Add(new EFTReceipt(receiptNumber, ReceiptType.CustomerReceipt, cardHolderLines, true));
             }
             if (merchantLines.Count > 0)
             {
-                rs.Add(new EFTReceipt(receiptNumber, ReceiptType.Merchant, merchantLines, false));
+                rs.Add(new EFTReceipt(receiptNumber, ReceiptType.MerchantReceipt, merchantLines, false));
             }
 
             return rs;
