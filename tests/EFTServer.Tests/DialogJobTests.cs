@@ -40,13 +40,13 @@ namespace EFTServer.Tests
         /// <summary>
         /// Waits for an open dialog of this kind, answers it on the UI thread and closes it.
         /// </summary>
-        private static async Task Answer<T>(Action<T> answer, DialogResult result = DialogResult.OK) where T : Form
+        private static async Task Answer<T>(Action<T> answer, DialogResult result = DialogResult.OK, string typeName = null) where T : Form
         {
             for (var waited = 0; waited < 20000; waited += 100)
             {
                 var done = Ui.InvokeOnMainThread(() =>
                 {
-                    var dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && f.DialogResult == DialogResult.None);
+                    var dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && f.DialogResult == DialogResult.None && (typeName == null || f.GetType().Name == typeName));
                     if (dialog == null)
                         return false;
                     answer(dialog);
@@ -75,7 +75,7 @@ namespace EFTServer.Tests
 
             Run(form, "RefundToolStripMenuItem_Click");
             await Answer<FormPassword>(f => f.Controls.OfType<TextBox>().Single().Text = "12345");
-            await Answer<Form>(f => message = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f) as string);
+            await Answer<Form>(f => message = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f) as string, DialogResult.OK, "MessageBoxForm");
             await Answer<FormPassword>(f => f.Controls.OfType<TextBox>().Single().Text = eft.Config.RefundPassword);
             await Answer<FormPayment>(f => f.Controls.OfType<TextBox>().Single().Text = "5,00", DialogResult.None);
             Ui.InvokeOnMainThread(() => ((Button) Application.OpenForms.OfType<FormPayment>().Single().AcceptButton).PerformClick());
