@@ -170,14 +170,14 @@ namespace EFTServer.Terminal
                 Logging.WriteToLog("EFT Init Exception", e);
 
                 display?.ShowWindow();
-                // This event is never set here, so the wait ends only when abortToken is
-                // cancelled; Init keeps the error window up until then.
+                // Set by the Close button (or ended by abortToken); Init keeps the error window up
+                // until then.
                 var completionSource = new AsyncAutoResetEvent(false);
 
                 if (_displayLogInJournal) _journal.DisplayText(DateTime.Now, ConfigRes.MSG_INIT_ERROR);
 
                 display?.Update(ConfigRes.MSG_INIT_ERROR,
-                    null, new EFTButton(EFTButtonPosition.Middle, ConfigRes.Close, _ => display.HideWindow()));
+                    null, new EFTButton(EFTButtonPosition.Middle, ConfigRes.Close, _ => { display.HideWindow(); completionSource.Set(); }));
 
                 if (_eJournal != null) _eJournal.CloseTransaction(DateTime.Now, $"EXCEPTION: {e.Message}");
                 _journal.CloseTransaction(DateTime.Now, $"EXCEPTION: {e.Message}");
