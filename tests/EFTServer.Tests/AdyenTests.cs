@@ -16,10 +16,8 @@ namespace EFTServer.Tests
         [Fact]
         public async Task PaymentRefundReprintInfoAndCancel()
         {
-            var (terminal, config) = ProgramHarness.Plugin("Adyen", ("Address", "127.0.0.1"), ("Merchant", "ShopNL"), ("AdyenUsername", "ws@shop"));
-            using (var h = new ProgramHarness(terminal, config))
+            using (var h = await ProgramHarness.Start(ProgramHarness.Plugin("Adyen", ("Address", "127.0.0.1"), ("Merchant", "ShopNL"), ("AdyenUsername", "ws@shop"))))
             {
-                await h.Init();
                 var payment = await h.Eft.StartPayment(h.Display, h.Printer, false, 750, "1000000011", DateTime.Now, CancellationToken.None);
                 Assert.Equal(TransactionResultEnum.Success, payment.Result);
                 Assert.Equal(CardType.CreditMASTER, payment.CardType);

@@ -133,9 +133,8 @@ namespace EFTServer.Tests
         {
             var terminal = new ShiftRecorder();
             var config = new Configuration(null) { ShiftNumber = 5 };
-            using (var h = new ProgramHarness(terminal, config))
+            using (var h = await ProgramHarness.Start(terminal, config))
             {
-                await h.Init();
                 var shift = Ui.InvokeOnMainThread(() =>
                 {
                     using (var dialog = new ReconciliationForm(config.ShiftNumber))

@@ -14,13 +14,7 @@ namespace EFTServer.Tests
     [Collection("program")]
     public class EasyBPITests
     {
-        private static async Task<ProgramHarness> Start()
-        {
-            var (terminal, config) = ProgramHarness.Plugin("EasyBPI");
-            var h = new ProgramHarness(terminal, config);
-            await h.Init();
-            return h;
-        }
+        private static Task<ProgramHarness> Start() => ProgramHarness.Start(ProgramHarness.Plugin("EasyBPI"));
 
         [Fact]
         public async Task PaymentReconciliationAndReprint()

@@ -65,6 +65,18 @@ namespace EFTServer.Tests
             Eft = new EFT(terminal, config, new Journal(Interface, JournalControl, logging), new EJournal(Interface, logging), state, logging, Semaphore);
         }
 
+        /// <summary>
+        /// A harness over the terminal with its EFT initialised.
+        /// </summary>
+        public static async Task<ProgramHarness> Start(ITerminal terminal, IConfiguration config)
+        {
+            var harness = new ProgramHarness(terminal, config);
+            await harness.Init();
+            return harness;
+        }
+
+        public static Task<ProgramHarness> Start((ITerminal Terminal, IConfiguration Config) plugin) => Start(plugin.Terminal, plugin.Config);
+
         public Task Init() => Eft.Init(new Host(), Display, Printer, "terminal", new SocketLocalCreator(), false, true, CancellationToken.None);
 
         public string[] ReceiptLines => PrinterControl.InvokeOnMainThread(() => PrinterControl.Items.Cast<object>().Select(o => o.ToString()).ToArray());

@@ -17,19 +17,12 @@ namespace EFTServer.Tests
     {
         private const string Spool = "/tmp/EFTServer.Tests/WinPrint/OPOS/";
 
-        private static async Task<ProgramHarness> Start(ITerminal terminal, IConfiguration config)
-        {
-            var harness = new ProgramHarness(terminal, config);
-            await harness.Init();
-            return harness;
-        }
-
         private static string NewReceiptNumber() => Helper.BuildReceiptNumber(0, DateTime.Now.Second % 100, DateTime.Now.Millisecond * 10 % 10000);
 
         [Fact]
         public async Task PaymentPrintsSpoolsAndJournalsTheReceipt()
         {
-            using (var h = await Start(new DemoTerminal(), new Configuration(null)))
+            using (var h = await ProgramHarness.Start(new DemoTerminal(), new Configuration(null)))
             {
                 var receipt = NewReceiptNumber();
                 var result = await h.Eft.StartPayment(h.Display, h.Printer, false, 1234, receipt, DateTime.Now, CancellationToken.None);
@@ -54,7 +47,7 @@ namespace EFTServer.Tests
         public async Task ReprintAndSummaryReportOpenTheNextShift()
         {
             var config = new Configuration(null) { ShiftNumber = 7 };
-            using (var h = await Start(new DemoTerminal(), config))
+            using (var h = await ProgramHarness.Start(new DemoTerminal(), config))
             {
                 var reprint = await h.Eft.Reprint(h.Display, h.Printer, NewReceiptNumber(), DateTime.Now, CancellationToken.None);
                 Assert.Equal(TransactionResultEnum.Success, reprint.Result);
@@ -80,7 +73,7 @@ namespace EFTServer.Tests
         [Fact]
         public async Task AnInterruptedPaymentIsReprintedByTheNextTransaction()
         {
-            using (var h = await Start(new DemoTerminal(), new Configuration(null)))
+            using (var h = await ProgramHarness.Start(new DemoTerminal(), new Configuration(null)))
             {
                 var interrupted = Helper.BuildReceiptNumber(0, 99, DateTime.Now.Millisecond);
                 h.Semaphore.Create(interrupted);
@@ -97,7 +90,7 @@ namespace EFTServer.Tests
         [Fact]
         public async Task AnUnknownResultAsksForManualApproval()
         {
-            using (var h = await Start(new Terminal.Test.TestTerminal(), new Terminal.Test.Configuration(null)))
+            using (var h = await ProgramHarness.Start(new Terminal.Test.TestTerminal(), new Terminal.Test.Configuration(null)))
             {
                 var receipt = NewReceiptNumber();
                 var payment = h.Eft.StartPayment(h.Display, h.Printer, false, 250, receipt, DateTime.Now, CancellationToken.None);
@@ -115,7 +108,7 @@ namespace EFTServer.Tests
         [Fact]
         public async Task AJobTheTerminalLacksIsNotSupported()
         {
-            using (var h = await Start(new Terminal.Dummy.DummyTerminal(), new Terminal.Dummy.Configuration(null)))
+            using (var h = await ProgramHarness.Start(new Terminal.Dummy.DummyTerminal(), new Terminal.Dummy.Configuration(null)))
             {
                 var result = await h.Eft.PrintSummaryReport(h.Display, h.Printer, NewReceiptNumber(), null, DateTime.Now, CancellationToken.None);
                 Assert.Equal(TransactionResultEnum.Aborted, result.Result);

@@ -25,13 +25,8 @@ namespace EFTServer.Tests
             public void Dispose() => _process.Kill();
         }
 
-        private static async Task<ProgramHarness> Start()
-        {
-            var (terminal, config) = ProgramHarness.Plugin("Vx820", ("Address", "127.0.0.1"), ("Port", 14100), ("ListeningPort", 14102));
-            var h = new ProgramHarness(terminal, config);
-            await h.Init();
-            return h;
-        }
+        private static Task<ProgramHarness> Start() =>
+            ProgramHarness.Start(ProgramHarness.Plugin("Vx820", ("Address", "127.0.0.1"), ("Port", 14100), ("ListeningPort", 14102)));
 
         [Fact]
         public async Task PaymentRefundReprintReportAndInfo()
