@@ -108,7 +108,7 @@ namespace EFTServer.Terminal
         bool _signaled;
         T _result;
         
-        public AsyncAutoResetEvent(bool isSignaled, T value = default)
+        public AsyncAutoResetEvent(bool isSignaled = false, T value = default)
         {
             _tokenRegistration = default;
             _signaled = isSignaled;

@@ -145,6 +145,14 @@ namespace EFTServer.Comm.Tlv
             return new DateTime(years, months, days, hours, minutes, seconds);
         }
 
+        /// <summary>
+        /// A date given as the number yyyyMMddHHmmss, packed as the 7 BCD bytes BcdToDateTime reads.
+        /// </summary>
+        public static byte[] DateTimeToBcd(ulong? value)
+        {
+            return UInt64ToBcd(value, 7);
+        }
+
         public static ulong? BytesToUInt64(byte[] data, int size)
         {
             if (data == null) return null;

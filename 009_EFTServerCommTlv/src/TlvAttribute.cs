@@ -22,35 +22,35 @@ namespace EFTServer.Comm.Tlv
 
     public class TlvBCDNumberAttribute : TlvAttribute
     {
-        public TlvBCDNumberAttribute(Tag tag, int size, Requirement requirement) : base(tag, size, requirement)
+        public TlvBCDNumberAttribute(Tag tag, int bitLength, Requirement requirement) : base(tag, bitLength, requirement)
         {
         }
     }
 
     public class TlvASCIIStringAttribute : TlvAttribute
     {
-        public TlvASCIIStringAttribute(Tag tag, int size, Requirement requirement) : base(tag, size, requirement)
+        public TlvASCIIStringAttribute(Tag tag, int maxLength, Requirement requirement) : base(tag, maxLength, requirement)
         {
         }
     }
 
     public class TlvBitFieldAttribute : TlvAttribute
     {
-        public TlvBitFieldAttribute(Tag tag, int size, Requirement requirement) : base(tag, size, requirement)
+        public TlvBitFieldAttribute(Tag tag, int bitLength, Requirement requirement) : base(tag, bitLength, requirement)
         {
         }
     }
 
     public class TlvHexNumberAttribute : TlvAttribute
     {
-        public TlvHexNumberAttribute(Tag tag, int size, Requirement requirement) : base(tag, size, requirement)
+        public TlvHexNumberAttribute(Tag tag, int bitLength, Requirement requirement) : base(tag, bitLength, requirement)
         {
         }
     }
 
     public class TlvBytesAttribute : TlvAttribute
     {
-        public TlvBytesAttribute(Tag tag, int size, Requirement requirement) : base(tag, size, requirement)
+        public TlvBytesAttribute(Tag tag, int maxBits, Requirement requirement) : base(tag, maxBits, requirement)
         {
         }
     }

@@ -58,9 +58,9 @@ namespace EFTServer.Comm.Tlv
                 var messageCasted = (TlvMessage<IntermediateResultRequest>) tlvMessage;
                 var (transactionResult, ticketRef) =
                     OnIntermediateResultRequest?.Invoke(messageCasted.Body) ??
-                    (TransactionResult.Cancel, 0);
+                    (TransactionResult.Stopped, 0);
                 // The reply is sent synchronously inside the handler. With no subscriber the
-                // terminal is answered with Cancel and a ticket reference of 0. When several
+                // terminal is answered with Stopped and a ticket reference of 0. When several
                 // handlers subscribe, only the last one's result is used.
                 SendIntermediateResultResponse(transactionResult, ticketRef).Wait();
             });

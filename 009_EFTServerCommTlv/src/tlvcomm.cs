@@ -16,6 +16,14 @@ namespace EFTServer.Comm.Tlv
     }
 
     /// <summary>
+    /// ISO 4217 numeric currency codes.
+    /// </summary>
+    public enum CurrencyCode : ushort
+    {
+        EUR = 978,
+    }
+
+    /// <summary>
     /// The numbers are wire codes, not ordinals, so renumbering breaks decoding. The thousands
     /// digit groups them: 1xxx, 2xxx and 3xxx form separate ranges, e.g. Maestro 1009 versus Visa
     /// 2002.
@@ -449,6 +457,14 @@ namespace EFTServer.Comm.Tlv
         CancellationPaymentCompletion = 0x0000000D,
         UpdatePreAuthorization = 0x00000010,
         OriginalCredit = 0x00000011
+    }
+
+    /// <summary>
+    /// The first byte of an extra information unit.
+    /// </summary>
+    public enum UnitPrefix : byte
+    {
+        None = 0x00,
     }
 
     /// <summary>

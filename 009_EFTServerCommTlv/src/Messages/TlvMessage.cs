@@ -38,6 +38,21 @@ namespace EFTServer.Comm.Tlv.Messages
       }
    }
 
+   public static class TlvMessage
+   {
+      /// <summary>
+      /// Wraps a body in the TlvMessage of its type, with the header given and a new footer.
+      /// </summary>
+      public static ITlvMessage Create(TlvHeader header, ITlvBody body)
+      {
+         var message = (ITlvMessage) Activator.CreateInstance(typeof(TlvMessage<>).MakeGenericType(body.GetType()));
+         message.Header = header;
+         message.Footer = new TlvFooter();
+         message.GetType().GetProperty(nameof(TlvMessage<ITlvBody>.Body)).SetValue(message, body);
+         return message;
+      }
+   }
+
    [TlvGroup(Tag.Group_Header, Requirement.Mandatory)]
    public class TlvHeader
    {
@@ -458,11 +473,7 @@ namespace EFTServer.Comm.Tlv.Messages
       [TlvBCDNumber(Tag.VersionNumber, bitLength: 8, requirement: Requirement.Mandatory)]
       public uint VersionNumber { get; set; }
 
-      /// <summary>
-      /// VersionString uses the same SerialNumber tag as TerminalSerialNumber, with a larger
-      /// maximum length.
-      /// </summary>
-      [TlvASCIIString(Tag.SerialNumber, maxLength: 64, requirement: Requirement.Mandatory)]
+      [TlvASCIIString(Tag.VersionString, maxLength: 64, requirement: Requirement.Mandatory)]
       public string VersionString { get; set; }
 
       [TlvGroup(Tag.Group_ExtraInformation, requirement: Requirement.Optional)]
@@ -482,6 +493,193 @@ namespace EFTServer.Comm.Tlv.Messages
          return $"VersionInformationResponse(ApplicationId={ApplicationId}, TerminalLogicalId={TerminalLogicalId}, " +
                 $"TerminalSerialNumber={TerminalSerialNumber}, VersionNumber={VersionNumber}, VersionString={VersionString}, ExtraInformation={extrasInfo}, " +
                 $"ResultCode={ResultCode})";
+      }
+   }
+
+
+   /// <summary>
+   /// The terminal's first message on a new connection: who it is and its keep-alive interval.
+   /// </summary>
+   [TlvGroup(Tag.Group_Body, Requirement.Mandatory)]
+   public class HelloRequest : ITlvBody
+   {
+      [TlvASCIIString(Tag.LogicalId, maxLength: 16, requirement: Requirement.Mandatory)]
+      public string LogicalId { get; set; }
+
+      [TlvASCIIString(Tag.SerialNumber, maxLength: 32, requirement: Requirement.Mandatory)]
+      public string SerialNumber { get; set; }
+
+      [TlvGroup(Tag.Group_ConnectionParameters, requirement: Requirement.Optional)]
+      public ConnectionParameters ConnectionParameters { get; set; }
+
+      public override string ToString()
+      {
+         return $"HelloRequest(LogicalId={LogicalId}, SerialNumber={SerialNumber}, ConnectionParameters={ConnectionParameters})";
+      }
+   }
+
+
+   [TlvGroup(Tag.Group_Body, Requirement.Mandatory)]
+   public class HelloResponse : ITlvBody
+   {
+      public override string ToString()
+      {
+         return "HelloResponse()";
+      }
+   }
+
+
+   [TlvGroup(Tag.Group_Body, Requirement.Mandatory)]
+   public class ByeRequest : ITlvBody
+   {
+      [TlvHexNumber(Tag.ByeReason, bitLength: 4, requirement: Requirement.Mandatory)]
+      public ByeReason ByeReason { get; set; }
+
+      public override string ToString()
+      {
+         return $"ByeRequest(ByeReason={ByeReason})";
+      }
+   }
+
+
+   [TlvGroup(Tag.Group_Body, Requirement.Mandatory)]
+   public class ByeResponse : ITlvBody
+   {
+      public override string ToString()
+      {
+         return "ByeResponse()";
+      }
+   }
+
+
+   [TlvGroup(Tag.Group_Body, Requirement.Mandatory)]
+   public class CancelRequest : ITlvBody
+   {
+      [TlvHexNumber(Tag.CancelReason, bitLength: 4, requirement: Requirement.Mandatory)]
+      public CancelReason CancelReason { get; set; }
+
+      public override string ToString()
+      {
+         return $"CancelRequest(CancelReason={CancelReason})";
+      }
+   }
+
+
+   [TlvGroup(Tag.Group_Body, Requirement.Mandatory)]
+   public class CancelResponse : ITlvBody
+   {
+      [TlvHexNumber(Tag.ResultCode, bitLength: 4, requirement: Requirement.Mandatory)]
+      public ResultCode ResultCode { get; set; }
+
+      public override string ToString()
+      {
+         return $"CancelResponse(ResultCode={ResultCode})";
+      }
+   }
+
+
+   [TlvGroup(Tag.Group_Body, Requirement.Mandatory)]
+   public class IntermediateResultRequest : ITlvBody
+   {
+      public override string ToString()
+      {
+         return "IntermediateResultRequest()";
+      }
+   }
+
+
+   [TlvGroup(Tag.Group_Body, Requirement.Mandatory)]
+   public class IntermediateResultResponse : ITlvBody
+   {
+      [TlvBCDNumber(Tag.Amount, bitLength: 8, requirement: Requirement.Mandatory)]
+      public uint Amount { get; set; }
+
+      [TlvHexNumber(Tag.TransactionResult, bitLength: 2, requirement: Requirement.Mandatory)]
+      public TransactionResult TransactionResult { get; set; }
+
+      public override string ToString()
+      {
+         return $"IntermediateResultResponse(Amount={Amount}, TransactionResult={TransactionResult})";
+      }
+   }
+
+
+   /// <summary>
+   /// Progress the terminal reports while a transaction runs, with the text it shows.
+   /// </summary>
+   [TlvGroup(Tag.Group_Body, Requirement.Mandatory)]
+   public class InformationReport : ITlvBody
+   {
+      [TlvHexNumber(Tag.TransactionStage, bitLength: 4, requirement: Requirement.Optional)]
+      public TransactionStage TransactionStage { get; set; }
+
+      [TlvASCIIString(Tag.StageMessage, maxLength: 64, requirement: Requirement.Optional)]
+      public string StageMessage { get; set; }
+
+      public override string ToString()
+      {
+         return $"InformationReport(TransactionStage={TransactionStage}, StageMessage={StageMessage})";
+      }
+   }
+
+
+   [TlvGroup(Tag.Group_Body, Requirement.Mandatory)]
+   public class LastTransactionStatusRequest : ITlvBody
+   {
+      [TlvHexNumber(Tag.TransactionId, bitLength: 16, requirement: Requirement.Optional)]
+      public ulong? TransactionID { get; set; }
+
+      public override string ToString()
+      {
+         return $"LastTransactionStatusRequest(TransactionID={TransactionID})";
+      }
+   }
+
+
+   [TlvGroup(Tag.Group_Body, Requirement.Mandatory)]
+   public class LastTransactionStatusResponse : ITlvBody
+   {
+      [TlvGroup(Tag.Group_TransactionInformation, requirement: Requirement.Optional)]
+      public TransactionInformation TransactionInformation { get; set; }
+
+      [TlvHexNumber(Tag.ResultCode, bitLength: 4, requirement: Requirement.Mandatory)]
+      public ResultCode ResultCode { get; set; }
+
+      public override string ToString()
+      {
+         return $"LastTransactionStatusResponse(TransactionInformation={TransactionInformation}, ResultCode={ResultCode})";
+      }
+   }
+
+
+   [TlvGroup(Tag.Group_Body, Requirement.Mandatory)]
+   public class LastTransactionTicketRequest : ITlvBody
+   {
+      [TlvHexNumber(Tag.TransactionId, bitLength: 16, requirement: Requirement.Optional)]
+      public ulong? TransactionID { get; set; }
+
+      [TlvGroup(Tag.Group_PrintData, requirement: Requirement.Mandatory)]
+      public PrintData PrintData { get; set; }
+
+      public override string ToString()
+      {
+         return $"LastTransactionTicketRequest(TransactionID={TransactionID}, PrintData={PrintData})";
+      }
+   }
+
+
+   [TlvGroup(Tag.Group_Body, Requirement.Mandatory)]
+   public class LastTransactionTicketResponse : ITlvBody
+   {
+      [TlvGroup(Tag.Group_TicketData, requirement: Requirement.Optional)]
+      public List<TicketData> TicketData { get; set; }
+
+      [TlvHexNumber(Tag.ResultCode, bitLength: 4, requirement: Requirement.Mandatory)]
+      public ResultCode ResultCode { get; set; }
+
+      public override string ToString()
+      {
+         return $"LastTransactionTicketResponse(TicketData={TicketData?.Count}, ResultCode={ResultCode})";
       }
    }
 }
