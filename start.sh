@@ -13,6 +13,7 @@ cd bin
 export MONO_IOMAP=all
 # Device stand-ins, each on its default port (README, "Stand-ins").
 pgrep -f "mono Vx820Device.exe" >/dev/null || (mono Vx820Device.exe > /tmp/Vx820Device.log 2>&1 &)
+pgrep -f "mono TlvDevice.exe" >/dev/null || (mono TlvDevice.exe > /tmp/TlvDevice.log 2>&1 &)
 if [ -z "$DISPLAY" ]; then
   exec xvfb-run -a -s "-screen 0 1024x768x24" mono EFTServer.exe "$@"
 fi

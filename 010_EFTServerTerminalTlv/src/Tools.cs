@@ -61,24 +61,20 @@ public static class Tools
             // Tickets whose header, body and footer are all blank produce no receipt.
             if (lines.Count > 0)
             {
-                var receiptType = ReceiptType.Customer;
+                var receiptType = ReceiptType.CustomerReceipt;
                 switch (ticket.TicketType)
                 {
-                    case Comm.Tlv.TicketType.TicketJournal:
+                    case Comm.Tlv.TicketType.Journal:
                         // Journal tickets are skipped entirely; `continue` moves to the next
                         // ticket without adding a receipt.
                         continue;
-                    case Comm.Tlv.TicketType.TicketCustomer:
-                        receiptType = ReceiptType.Customer;
+                    case Comm.Tlv.TicketType.CardHolder:
+                        receiptType = ReceiptType.CustomerReceipt;
                         break;
-                    case Comm.Tlv.TicketType.TicketMerchant:
-                        receiptType = ReceiptType.Merchant;
+                    case Comm.Tlv.TicketType.Merchant:
+                        receiptType = ReceiptType.MerchantReceipt;
                         break;
-                    // A reversal slip is filed as a merchant receipt; any ticket type not listed
-                    // here stays a customer receipt.
-                    case Comm.Tlv.TicketType.TicketReversal:
-                        receiptType = ReceiptType.Merchant;
-                        break;
+                    // Any ticket type not listed here (totals) stays a customer receipt.
                 }
                 // Every receipt from one call shares the same receipt number.
                 receipts.Add(new EFTReceipt(receiptNumber, receiptType, lines.Select(l => new PrintLine(l, false, false, false)), true));
@@ -103,27 +99,27 @@ public static class Tools
         // blocks sets precedence when a line names several brands.
         if (lower.Contains("maestro"))
         {
-            result = CardType.Maestro;
+            result = CardType.CreditEDCMAESTRO;
         }
         if (lower.Contains("mastercard"))
         {
-            result = CardType.MasterCard;
+            result = CardType.CreditMASTER;
         }
         if (lower.Contains("diners"))
         {
-            result = CardType.DinersClub;
+            result = CardType.CreditDINERS;
         }
         if (lower.Contains("americanexpress"))
         {
-            result = CardType.AmericanExpress;
+            result = CardType.CreditAMEX;
         }
         if (lower.Contains("amex"))
         {
-            result = CardType.AmericanExpress;
+            result = CardType.CreditAMEX;
         }
         if (lower.Contains("visa"))
         {
-            result = CardType.Visa;
+            result = CardType.CreditVISA;
         }
 
         // Checked after "visa" so that a line reading "V PAY" ends as VPay, not Visa.
@@ -134,7 +130,7 @@ public static class Tools
 
         if (lower.Contains("chipknip"))
         {
-            result = CardType.KnipChip;
+            result = CardType.Chipknip;
         }
 
         return result;
@@ -177,27 +173,27 @@ public static class Tools
     {
         switch (resultCode)
         {
-            case EFTServer.Comm.Tlv.ResultCode.TransactionFailedCardReadFailed:
-            case EFTServer.Comm.Tlv.ResultCode.TransactionFailedCardAuthenticationFailed:
-            case EFTServer.Comm.Tlv.ResultCode.TransactionFailedCardVerificationFailed:
-            case EFTServer.Comm.Tlv.ResultCode.TransactionFailedAcquirerUnknownAuthorizationError:
+            case EFTServer.Comm.Tlv.ResultCode.CtapCardProblem:
+            case EFTServer.Comm.Tlv.ResultCode.CtapCardInvalid:
+            case EFTServer.Comm.Tlv.ResultCode.CtapBlocked:
+            case EFTServer.Comm.Tlv.ResultCode.Rejected:
                 // These card and acquirer failures show the terminal's last message, whereas the
                 // other cases use a fixed localised text.
                 return (TransactionResultEnum.Failed, $"{ConfigRes.TransactionFailed}\r\n\r\n{ConfigRes.DeviceErrorCode}:\r\n{lastMessage} ({resultCode})");
 
-            case EFTServer.Comm.Tlv.ResultCode.TransactionAbortedCardRemoved:
+            case EFTServer.Comm.Tlv.ResultCode.CtapCardRemoved:
                 return (TransactionResultEnum.Aborted, $"{ConfigRes.TransactionAborted}\r\n\r\n{ConfigRes.DeviceErrorCode}:\r\n{ConfigRes.CardRemoved} ({resultCode})");
 
-            case EFTServer.Comm.Tlv.ResultCode.TransactionAbortedTerminalBusyWithAnotherTransaction:
+            case EFTServer.Comm.Tlv.ResultCode.CtapBusy:
                 return (TransactionResultEnum.Aborted, $"{ConfigRes.TransactionAborted}\r\n\r\n{ConfigRes.DeviceErrorCode}:\r\n{ConfigRes.DeviceBusy} ({resultCode})");
-            case EFTServer.Comm.Tlv.ResultCode.TransactionAbortedServiceUnavailable:
+            case EFTServer.Comm.Tlv.ResultCode.NotAvailable:
                 // Unlike the other cases, this message puts the code on the same line with no
                 // explanatory text.
                 return (TransactionResultEnum.Aborted, $"{ConfigRes.TransactionAborted}\r\n\r\n{ConfigRes.DeviceErrorCode}: {resultCode}");
 
-            case EFTServer.Comm.Tlv.ResultCode.TransactionAbortedByCustomer:
+            case EFTServer.Comm.Tlv.ResultCode.CtapCustomerAborted:
                 return (TransactionResultEnum.Aborted, $"{ConfigRes.TransactionAborted}\r\n\r\n{ConfigRes.DeviceErrorCode}:\r\n{ConfigRes.TransactionAbortedByCustomer} ({resultCode})");
-            case EFTServer.Comm.Tlv.ResultCode.TransactionAbortedByMerchant:
+            case EFTServer.Comm.Tlv.ResultCode.CtapMerchantAborted:
                 return (TransactionResultEnum.Aborted, $"{ConfigRes.TransactionAborted}\r\n\r\n{ConfigRes.DeviceErrorCode}:\r\n{ConfigRes.TransactionAbortedByMerchant} ({resultCode})");
 
             default:
@@ -212,31 +208,29 @@ public static class Tools
 
         switch (result)
         {
-            case EFTServer.Comm.Tlv.TransactionResult.TransactionApproved:
+            case EFTServer.Comm.Tlv.TransactionResult.Approved:
                 resultEnum = TransactionResultEnum.Success;
                 message = ConfigRes.TransactionSuccess;
                 break;
 
-            case EFTServer.Comm.Tlv.TransactionResult.TransactionDeclined:
+            case EFTServer.Comm.Tlv.TransactionResult.Declined:
                 (resultEnum, message) = ParseResultCode(resultCode, lastMessage);
                 break;
 
-            case EFTServer.Comm.Tlv.TransactionResult.TransactionFailed:
+            case EFTServer.Comm.Tlv.TransactionResult.Error:
                 resultEnum = TransactionResultEnum.Failed;
                 message = ConfigRes.TransactionFailed;
                 break;
 
-            case EFTServer.Comm.Tlv.TransactionResult.TransactionAborted:
-            case EFTServer.Comm.Tlv.TransactionResult.TransactionAbortedByMerchant:
-            case EFTServer.Comm.Tlv.TransactionResult.TransactionAbortedByTerminal:
+            case EFTServer.Comm.Tlv.TransactionResult.Stopped:
                 resultEnum = TransactionResultEnum.Aborted;
                 message = ConfigRes.TransactionAborted;
                 break;
 
-            // An unrecognised terminal result is reported as Ok with an "unknown result" message
-            // rather than as a failure.
+            // An unrecognised terminal result is reported as Unknown with an "unknown result"
+            // message rather than as a failure.
             default:
-                resultEnum = TransactionResultEnum.Ok;
+                resultEnum = TransactionResultEnum.Unknown;
                 message = ConfigRes.TransactionResultUnknown;
                 break;
         }

@@ -118,13 +118,15 @@ namespace EFTServer.Tests
 
         /// <summary>
         /// Starts a stand-in program of stubs/ from the output folder and waits until it listens
-        /// on the port.
+        /// on the port (port 0: one that connects in, not waited for).
         /// </summary>
         public static System.Diagnostics.Process StartStub(string exe, int port, string arguments)
         {
             var folder = System.IO.Path.GetDirectoryName(typeof(ProgramHarness).Assembly.Location);
             var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"{exe} {arguments}")
                 { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true });
+            if (port == 0)
+                return process;
             for (var tries = 0; tries < 100; tries++)
             {
                 try
