@@ -21,6 +21,7 @@ public class TlvTerminal : ITerminal
     private TlvClientManager _manager;
     private TlvClient _client;
     private string _lastMessage;
+    private IButton _cancelButton;
 
     public string Id { get; set; }
     public bool IsBusy { get; private set; }
@@ -45,7 +46,7 @@ public class TlvTerminal : ITerminal
                 client.OnInformationReport += report =>
                 {
                     _lastMessage = report.StageMessage;
-                    OnDisplayMessage?.Invoke(this, report.StageMessage);
+                    OnDisplayMessage?.Invoke(this, report.StageMessage, null, _cancelButton);
                 };
             }
 
@@ -78,7 +79,8 @@ public class TlvTerminal : ITerminal
         Transaction(amountInCents, bucket, TransactionType.Refund, abortToken);
 
     /// <summary>
-    /// Runs one transaction; the abort token asks the terminal to cancel it. When no answer comes,
+    /// Runs one transaction; the abort token, and the Cancel button that comes with the terminal's
+    /// information reports, ask the terminal to cancel it. When no answer comes,
     /// the terminal's last transaction status gives the outcome if it is this transaction's.
     /// </summary>
     private async Task<TransactionResult> Transaction(int amountInCents, IBucket bucket, TransactionType transactionType, CancellationToken abortToken)
@@ -86,6 +88,7 @@ public class TlvTerminal : ITerminal
         var client = _client;
         var transactionId = (ulong) DateTime.Now.Ticks;
         _lastMessage = null;
+        _cancelButton = new EFTButton(EFTButtonPosition.Middle, ConfigRes.DlgCancel, _ => client.Cancel(CancelReason.Manual).NoWait());
         IsBusy = true;
         try
         {
@@ -113,6 +116,7 @@ public class TlvTerminal : ITerminal
         }
         finally
         {
+            _cancelButton = null;
             IsBusy = false;
         }
     }

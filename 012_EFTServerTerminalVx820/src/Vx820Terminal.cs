@@ -24,6 +24,7 @@ namespace EFTServer.Terminal.Vx820
 		private string _receiptNumber;
 		private string _lastDisplayText;
 		private List<EFTReceipt> _receipts = new List<EFTReceipt>();
+		private IButton _cancelButton;
 
 		public string Id { get; set; }
 		public bool IsBusy { get; private set; }
@@ -48,7 +49,7 @@ namespace EFTServer.Terminal.Vx820
 			};
 			_comm.OnDisplayMessage = output => {
 				_lastDisplayText = string.Join("\r\n", output.TextLine.Select(l => l.Data));
-				return OnDisplayMessage?.Invoke(this, _lastDisplayText) ?? false;
+				return OnDisplayMessage?.Invoke(this, _lastDisplayText, null, _cancelButton) ?? false;
 			};
 			_comm.OnJournal = output => OnJournalPrinter?.Invoke(this, Tools.ParseReceipt(output, _receiptNumber, ReceiptType.MerchantReceipt).Lines) ?? false;
 			return Task.FromResult(true);
@@ -82,13 +83,15 @@ namespace EFTServer.Terminal.Vx820
 			CardService(id => _comm.Reprint(bucket.ShiftNumber, id), bucket, null, abortToken);
 
 		/// <summary>
-		/// Runs one card service request; the abort token sends an AbortRequest to the device.
+		/// Runs one card service request; the abort token, and for a payment or refund the Cancel
+		/// button that comes with the device's display texts, send an AbortRequest to the device.
 		/// </summary>
 		private async Task<TransactionResult> CardService(Func<int, Task<CardServiceResponse>> send, IBucket bucket, int? amountInCents, CancellationToken abortToken) {
 			var requestId = ++_requestId;
 			_receiptNumber = bucket.ReceiptNumber;
 			_receipts = new List<EFTReceipt>();
 			_lastDisplayText = null;
+			_cancelButton = amountInCents == null ? null : new EFTButton(EFTButtonPosition.Middle, ConfigRes.DlgCancel, _ => { _comm.AbortRequest(++_requestId); });
 			IsBusy = true;
 			try {
 				CardServiceResponse response;
@@ -103,6 +106,7 @@ namespace EFTServer.Terminal.Vx820
 				return new TransactionResult(TransactionResultEnum.Aborted, ConfigRes.TransactionAborted + "\r\n" + ex.Message, bucket.ReceiptNumber);
 			}
 			finally {
+				_cancelButton = null;
 				IsBusy = false;
 			}
 		}

@@ -78,12 +78,11 @@ namespace EFTServer.Tests
             using (var h = await Start())
             {
                 await h.Eft.TerminalInfo(CancellationToken.None);
-                using (var cts = new CancellationTokenSource(300))
-                {
-                    var result = await h.Eft.StartPayment(h.Display, h.Printer, false, 700, "2000000066", DateTime.Now, cts.Token);
-                    Assert.Equal(TransactionResultEnum.Aborted, result.Result);
-                    Assert.Contains("CANCELLED", h.JournalRows);
-                }
+                var payment = h.Eft.StartPayment(h.Display, h.Printer, false, 700, "2000000066", DateTime.Now, CancellationToken.None);
+                await h.Click(ConfigRes.DlgCancel, EFTButtonPosition.Middle);
+                var result = await payment;
+                Assert.Equal(TransactionResultEnum.Aborted, result.Result);
+                Assert.Contains("CANCELLED", h.JournalRows);
             }
         }
 

@@ -75,9 +75,10 @@ namespace EFTServer.Tests
         public async Task ACancelledPaymentSendsAnAbortRequest()
         {
             using (var h = await Start())
-            using (var cts = new CancellationTokenSource(500))
             {
-                var result = await h.Eft.StartPayment(h.Display, h.Printer, false, 700, "1000000078", DateTime.Now, cts.Token);
+                var payment = h.Eft.StartPayment(h.Display, h.Printer, false, 700, "1000000078", DateTime.Now, CancellationToken.None);
+                await h.Click(ConfigRes.DlgCancel, EFTButtonPosition.Middle);
+                var result = await payment;
                 Assert.Equal(TransactionResultEnum.Aborted, result.Result);
                 Assert.Contains("CANCELLED", result.Message);
             }
