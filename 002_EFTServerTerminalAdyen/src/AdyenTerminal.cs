@@ -12,7 +12,7 @@ namespace EFTServer.Terminal.Adyen
   using cp_comm;
 
   [EFTTerminal("Adyen", TerminalType.Gekoppeld, 
-    TerminalSupport.Payment | TerminalSupport.Reprint | TerminalSupport.Refund | TerminalSupport.TerminalInfo)]
+    TerminalSupport.Payment | TerminalSupport.Reprint | TerminalSupport.Refund | TerminalSupport.TerminalInfo | TerminalSupport.EJournal)]
   public class AdyenTerminal : ITerminal
   {
     private AdyenPosLibrary _adyen;

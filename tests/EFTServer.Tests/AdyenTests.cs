@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -18,12 +19,15 @@ namespace EFTServer.Tests
         {
             using (var h = await ProgramHarness.Start(ProgramHarness.Plugin("Adyen", ("Address", "127.0.0.1"), ("Merchant", "ShopNL"), ("AdyenUsername", "ws@shop"))))
             {
+                var eJournal = Path.Combine(KnownPaths.TerminalLogsPath(h.Interface), $"{DateTime.Now:yyyyMMdd}.ejournal");
+                var written = File.Exists(eJournal) ? File.ReadAllText(eJournal).Length : 0;
                 var payment = await h.Eft.StartPayment(h.Display, h.Printer, false, 750, "1000000011", DateTime.Now, CancellationToken.None);
                 Assert.Equal(TransactionResultEnum.Success, payment.Result);
                 Assert.Equal(CardType.CreditMASTER, payment.CardType);
                 Assert.Equal(new[] { ReceiptType.CustomerReceipt, ReceiptType.MerchantReceipt }, payment.Receipts.Select(r => r.ReceiptType).ToArray());
                 Assert.All(payment.Receipts, r => Assert.Contains(r.Lines, l => l.Value == "Amount: 7.50 EUR"));
                 Assert.Contains("Reference: " + payment.ReceiptNumber, h.ReceiptLines);
+                Assert.Contains("END OK receipt=" + payment.ReceiptNumber, File.ReadAllText(eJournal).Substring(written));
 
                 var refund = await h.Eft.StartRefund(h.Display, h.Printer, false, 250, "1000000029", DateTime.Now, CancellationToken.None);
                 Assert.Equal(TransactionResultEnum.Success, refund.Result);

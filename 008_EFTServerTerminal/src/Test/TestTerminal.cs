@@ -252,8 +252,8 @@ namespace EFTServer.Terminal.Test
                     await Task.Delay(1000, clcToken).ConfigureAwait(false);
                     OnDisplayMessage?.Invoke(this, "Was payment successful?", null,
                         new EFTButton(EFTButtonPosition.Left, "Unknown", b => { transactionResult = TransactionResultEnum.Unknown; waitSignature.Set(false); }),
-                        new EFTButton(EFTButtonPosition.Middle, "No", b => { transactionResult = TransactionResultEnum.Failed; waitSignature.Set(false); }, timeout: 0, isAcceptButton: true),
-                        new EFTButton(EFTButtonPosition.Right, "Yes", b => { transactionResult = TransactionResultEnum.Success; waitSignature.Set(false); }, timeout: 0, isAcceptButton: false, isDeclineButton: true));
+                        new EFTButton(EFTButtonPosition.Middle, "No", b => { transactionResult = TransactionResultEnum.Failed; waitSignature.Set(false); }, timeout: 0),
+                        new EFTButton(EFTButtonPosition.Right, "Yes", b => { transactionResult = TransactionResultEnum.Success; waitSignature.Set(false); }, timeout: 0, isAcceptButton: true));
 
                     // No token here either; cancellation while the outcome question is shown is
                     // ignored until an answer is given.
