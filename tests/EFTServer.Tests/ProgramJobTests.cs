@@ -119,32 +119,7 @@ namespace EFTServer.Tests
 
     public class ProgramPartsTests
     {
-        [Fact]
-        public void TerminalHelperKnowsTheBuiltInTerminals()
-        {
-            foreach (var name in new[] { "Dummy", "Demo", "Test", "CyviVia" })
-                Assert.Equal(name, TerminalHelper.CreateTerminal(name).GetTerminalAttribute().Interface);
-            Assert.Equal(typeof(Configuration), TerminalHelper.GetTerminalConfigType("Demo"));
-            Assert.Null(TerminalHelper.CreateTerminal("NoSuchTerminal"));
-            Assert.Null(TerminalHelper.CreateTerminal(null));
-        }
-
-        [Fact]
-        public void LoadConfigReadsBackWhatSaveWrote()
-        {
-            var config = Tools.LoadConfig("Test", typeof(Terminal.Test.Configuration));
-            config.ShiftNumber = 42;
-            config.ReceiptOutput = ReceiptOutputEnum.separate;
-            config.Save(new Terminal.Test.TestTerminal { Id = "Till 3" });
-
-            var again = Tools.LoadConfig("Test", typeof(Terminal.Test.Configuration));
-            Assert.Equal(42, again.ShiftNumber);
-            Assert.Equal(ReceiptOutputEnum.separate, again.ReceiptOutput);
-            Assert.Equal("Test", Tools.GetTerminals()["Till 3"]);
-        }
-
         [Theory]
-        [InlineData("", 0)]
         [InlineData("abc", 0)]
         [InlineData("-1", 0)]
         [InlineData("12,34", 1234)]

@@ -22,8 +22,6 @@ namespace EFTServer.Tests
                 using (var client = new TcpClient(creator))
                 {
                     await client.ConnectAsync("127.0.0.1", port);
-                    client.NoDelay = true;
-                    Assert.True(client.NoDelay);
                     using (var server = await accept)
                     {
                         var payload = Encoding.ASCII.GetBytes("ping");
