@@ -290,6 +290,9 @@ namespace EFTServer
             if (show)
             {
                 pnlButtons.Visible = true;
+                // The accept button takes the focus, or Enter would press a button that a click
+                // on an earlier message left focused.
+                (AcceptButton as Button)?.Select();
            }
         }
         private void UpdateButtonProgressBar()
