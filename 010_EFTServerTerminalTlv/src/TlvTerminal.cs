@@ -88,12 +88,13 @@ public class TlvTerminal : ITerminal
         var client = _client;
         var transactionId = (ulong) DateTime.Now.Ticks;
         _lastMessage = null;
-        _cancelButton = new EFTButton(EFTButtonPosition.Middle, ConfigRes.DlgCancel, _ => client.Cancel(CancelReason.Manual).NoWait());
+        Action cancel = () => client.Cancel(CancelReason.Manual).NoWait();
+        _cancelButton = new EFTButton(EFTButtonPosition.Middle, ConfigRes.DlgCancel, _ => cancel());
         IsBusy = true;
         try
         {
             TransactionResponse response;
-            using (abortToken.Register(() => client.Cancel(CancelReason.Manual).NoWait()))
+            using (abortToken.Register(cancel))
                 response = await client.StartTransaction((uint) amountInCents, bucket.ReceiptNumber, transactionType, transactionId).ConfigureAwait(false);
             if (response != null)
             {

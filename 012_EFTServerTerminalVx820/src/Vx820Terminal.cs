@@ -91,11 +91,12 @@ namespace EFTServer.Terminal.Vx820
 			_receiptNumber = bucket.ReceiptNumber;
 			_receipts = new List<EFTReceipt>();
 			_lastDisplayText = null;
-			_cancelButton = amountInCents == null ? null : new EFTButton(EFTButtonPosition.Middle, ConfigRes.DlgCancel, _ => { _comm.AbortRequest(++_requestId); });
+			Action abort = () => _comm.AbortRequest(++_requestId);
+			_cancelButton = amountInCents == null ? null : new EFTButton(EFTButtonPosition.Middle, ConfigRes.DlgCancel, _ => abort());
 			IsBusy = true;
 			try {
 				CardServiceResponse response;
-				using (abortToken.Register(() => _comm.AbortRequest(++_requestId)))
+				using (abortToken.Register(abort))
 					response = await send(requestId).ConfigureAwait(false);
 				var (result, message) = Tools.ParseResult(response?.OverallResult, _lastDisplayText);
 				var circuit = response?.Tender?.Authorisation?.CardCircuit;
