@@ -51,12 +51,10 @@ namespace EFTServer.Terminal.Adyen
         {
             try
             {
-                using (var ms = new MemoryStream(bitmapData))
-                {
-                    // Any failure, including null or unreadable bytes, is caught and returns null
-                    // instead of throwing, so callers must check for null.
-                    return Image.FromStream(ms);
-                }
+                // The stream stays open, as the image reads from it for as long as it lives. Any
+                // failure, including null or unreadable bytes, is caught and returns null instead
+                // of throwing, so callers must check for null.
+                return Image.FromStream(new MemoryStream(bitmapData));
             }
             catch (Exception)
             {

@@ -4,8 +4,15 @@ namespace EFTServer.Terminal.EasyBPI
     using System.Xml.Serialization;
 
     [XmlRoot("EFTConfiguration")]
-    internal class EasyBPIConfiguration
+    public class EasyBPIConfiguration
     {
+        /// <summary>
+        /// For the serializer, which fills in the properties from the file.
+        /// </summary>
+        private EasyBPIConfiguration()
+        {
+        }
+
         public EasyBPIConfiguration(string terminalPath)
         {
             Directory = ".\\EasyBPI";
@@ -14,7 +21,7 @@ namespace EFTServer.Terminal.EasyBPI
             Port = 6565;
             // Plain string concatenation, so terminalPath must already end with a directory
             // separator.
-            ConfigPath = terminalPath + @"Settings\" + @"\Terminal.config";
+            ConfigPath = terminalPath + @"Settings\Terminal.config";
         }
 
 
@@ -23,7 +30,8 @@ namespace EFTServer.Terminal.EasyBPI
         public string IP { get; set; }
 
         /// <summary>
-        /// Static, so the most recent constructor call sets it for every instance. LoadSettings and
+        /// Static, so the most recent call of the terminalPath constructor sets it for every
+        /// instance. LoadSettings and
         /// SaveSettings both read it.
         /// </summary>
         private static string ConfigPath { get; set; }
@@ -44,12 +52,14 @@ namespace EFTServer.Terminal.EasyBPI
         }
 
 
-        public static EasyBPIConfiguration LoadSettings()
+        public static EasyBPIConfiguration LoadSettings(string terminalPath)
         {
-            // If the file is missing, this returns in-memory defaults and writes nothing to disk.
+            // The defaults set ConfigPath; if the file is missing, they are returned and nothing
+            // is written to disk.
+            var defaults = new EasyBPIConfiguration(terminalPath);
             if (!File.Exists(ConfigPath))
             {
-                return new EasyBPIConfiguration(ConfigPath);
+                return defaults;
             }
 
             using (var reader = new StreamReader(ConfigPath))

@@ -3,6 +3,7 @@ namespace EFTServer.Terminal.EasyBPI
     using Comm.EasyBPI;
     using System;
     using System.Collections.Generic;
+    using System.IO;
     using System.Linq;
     using System.Threading;
     using System.Threading.Tasks;
@@ -116,7 +117,8 @@ namespace EFTServer.Terminal.EasyBPI
 
                 _configuration = (Configuration)configuration;
 
-                var settings = EasyBPIConfiguration.LoadSettings();
+                // The settings file lies in Settings\ beside this plug-in, in the program's folder.
+                var settings = EasyBPIConfiguration.LoadSettings(Path.GetDirectoryName(GetType().Assembly.Location) + Path.DirectorySeparatorChar);
 
                 // The enum value is passed as the port number, so COM3 becomes 3.
                 _easyBPILib = new EasyBPILib(OnLogLine, settings.EasyBPIHost, settings.Directory, settings.IP,settings.Port, (int) _configuration.SerialPort, _configuration.Logging, socketCreator);

@@ -75,27 +75,27 @@ namespace EFTServer
                 // Stop the click from being processed by the control to prevent problems.               
                 return true;
             }
-            // Keeps the form inside 0 to screen size minus form size. For example, on a 1920-wide
-            // screen a 300-wide form gets a Left of at most 1620.
+            // Keeps the form inside its screen's bounds. For example, on a 1920-wide screen at 0 a
+            // 300-wide form gets a Left of at most 1620.
             if (m.Msg == WM_MOUSEMOVE && controlsToMove.Contains(Control.FromHandle(m.HWnd)))
             {
                 var screen = Screen.FromControl(this);
 
-                if (this.Left < 0)
+                if (this.Left < screen.Bounds.Left)
                 {
-                    this.Left = 0;
+                    this.Left = screen.Bounds.Left;
                 }
-                if (this.Top <0)
+                if (this.Top < screen.Bounds.Top)
                 {
-                    this.Top = 0;
+                    this.Top = screen.Bounds.Top;
                 }
-                if (this.Left > screen.Bounds.Width - this.Width)
+                if (this.Left > screen.Bounds.Right - this.Width)
                 {
-                    this.Left = screen.Bounds.Width - this.Width;
+                    this.Left = screen.Bounds.Right - this.Width;
                 }
-                if (this.Top > screen.Bounds.Height - this.Height)
+                if (this.Top > screen.Bounds.Bottom - this.Height)
                 {
-                    this.Top = screen.Bounds.Height - this.Height;
+                    this.Top = screen.Bounds.Bottom - this.Height;
                 }
             }
             return false;
@@ -301,8 +301,7 @@ namespace EFTServer
             var center = Buttons?.FirstOrDefault(b => b != null && b.Position == EFTButtonPosition.Middle);
             var right = Buttons?.FirstOrDefault(b => b != null && b.Position == EFTButtonPosition.Right);
 
-            AcceptButton = null;
-            CancelButton = null;
+            // AcceptButton and CancelButton stay as InitButtons set them.
             foreach (var t in new[]
             {
                 (left, this.btnCustomLeft),

@@ -502,7 +502,7 @@ namespace EFTServer
 
 		private async void deviceInfoToolStripMenuItem_Click(object sender, EventArgs e)
 		{
-			var cts = new CancellationTokenSource(10 * 1000);
+			using var cts = new CancellationTokenSource(10 * 1000);
 			try
 			{
 				

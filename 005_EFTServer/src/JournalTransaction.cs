@@ -134,7 +134,8 @@ namespace EFTServer
 
       /// <summary>
       /// File names are yyyyMM followed by a two-digit week number, e.g. week 9 of March 2024 is
-      /// 20240309. Only files whose number lies between those built from start and end are read.
+      /// 20240309. Only files whose number lies between those built from start and end are read;
+      /// early January days still in week 52 or 53 of the year before count as week 0.
       /// </summary>
       public static IEnumerable<JournalTransaction> Load(string sFilePath, DateTime start, DateTime end)
       {
@@ -148,8 +149,10 @@ namespace EFTServer
          int week = cal.GetWeekOfYear(start, calendarWeekRule, firstDayOfWeek);
          int weekend = cal.GetWeekOfYear(end, calendarWeekRule, firstDayOfWeek);
 
-         var startFn = int.Parse(start.ToString("yyyyMM") + week.ToString("D2"));
-         var endFn = int.Parse(end.ToString("yyyyMM") + weekend.ToString("D2"));
+         // A January file numbered with week 52 or 53 of the year before sorts before week 1.
+         Func<int, int> key = fn => fn / 100 % 100 == 1 && fn % 100 > 50 ? fn - fn % 100 : fn;
+         var startFn = key(int.Parse(start.ToString("yyyyMM") + week.ToString("D2")));
+         var endFn = key(int.Parse(end.ToString("yyyyMM") + weekend.ToString("D2")));
 
          var transactions = new List<JournalTransaction>();
 
@@ -159,9 +162,9 @@ namespace EFTServer
                    string fn = Path.GetFileName(f);
                    var dotIndex = fn.IndexOf(".", StringComparison.Ordinal);
                    // The name filter allows any eight characters, so a name that is not numeric
-                   // throws here and stops the whole load.
-                   var fileName = int.Parse(fn.Substring(0, dotIndex));
-                   return ((fileName >= startFn) && (fileName <= endFn));
+                   // is passed over.
+                   if (!int.TryParse(fn.Substring(0, dotIndex), out var fileName)) return false;
+                   return ((key(fileName) >= startFn) && (key(fileName) <= endFn));
                 })
                 .OrderByDescending(o => o);
 

@@ -38,8 +38,11 @@ namespace EFTServer.Terminal
         public Task WaitOne(int timeout)
         {
             // Cancellation after the timeout goes through Set(true), which cancels the oldest
-            // waiter, not necessarily this one.
-            return WaitOne(new CancellationTokenSource(timeout).Token);
+            // waiter, not necessarily this one. The token source and its timer end with the wait.
+            var timeoutSource = new CancellationTokenSource(timeout);
+            var wait = WaitOne(timeoutSource.Token);
+            wait.ContinueWith(_ => timeoutSource.Dispose());
+            return wait;
         }
 
         public void Set(bool canceled = false)
@@ -76,25 +79,30 @@ namespace EFTServer.Terminal
 
         public Task WaitOne(CancellationToken token)
         {
+            CancellationTokenRegistration registration;
             lock (_waits)
             {
-                // The registration is never disposed. When the token fires, it cancels whichever
-                // waiter is first in line, or sets the signal when nobody is waiting.
-                token.Register(() =>
+                // When the token fires, it cancels whichever waiter is first in line, or sets the
+                // signal when nobody is waiting. The registration ends with this wait.
+                registration = token.Register(() =>
                 {
                     Set(true);
                 });
 
-                if (_signaled)
+                if (!_signaled)
                 {
-                    _signaled = false;
-                    return Task.CompletedTask;
+                    TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
+                    _waits.Enqueue(tcs);
+                    tcs.Task.ContinueWith(_ => registration.Dispose(), TaskContinuationOptions.ExecuteSynchronously);
+                    return tcs.Task;
                 }
 
-                TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
-                _waits.Enqueue(tcs);
-                return tcs.Task;
+                _signaled = false;
             }
+
+            // Disposed outside the lock, which a callback running on another thread waits for.
+            registration.Dispose();
+            return Task.CompletedTask;
         }
     }
 
@@ -104,13 +112,11 @@ namespace EFTServer.Terminal
     public class AsyncAutoResetEvent<T>
     {
         readonly Queue<TaskCompletionSource<T>> _waits = new Queue<TaskCompletionSource<T>>();
-        CancellationTokenRegistration? _tokenRegistration;
         bool _signaled;
         T _result;
         
         public AsyncAutoResetEvent(bool isSignaled = false, T value = default)
         {
-            _tokenRegistration = default;
             _signaled = isSignaled;
             _result = value;
         }
@@ -119,13 +125,6 @@ namespace EFTServer.Terminal
         {
             lock (_waits)
             {
-                // Only the latest registration is kept; if the token fires, the default value is
-                // delivered as a normal result.
-                _tokenRegistration = token.Register(() =>
-                {
-                    Set(default);
-                });
-
                 if (_signaled)
                 {
                     _signaled = false;
@@ -136,6 +135,13 @@ namespace EFTServer.Terminal
 
                 TaskCompletionSource<T> tcs = new TaskCompletionSource<T>();
                 _waits.Enqueue(tcs);
+                // If the token fires, the default value is delivered as a normal result. Each wait
+                // keeps its own registration, which ends with the wait.
+                var registration = token.Register(() =>
+                {
+                    Set(default);
+                });
+                tcs.Task.ContinueWith(_ => registration.Dispose(), TaskContinuationOptions.ExecuteSynchronously);
                 return tcs.Task;
             }
         }
@@ -144,7 +150,6 @@ namespace EFTServer.Terminal
         {
             lock (_waits)
             {
-                _tokenRegistration = default;
                 if (_signaled)
                 {
                     _signaled = false;
@@ -161,13 +166,11 @@ namespace EFTServer.Terminal
         {
             TaskCompletionSource<T> toRelease = null;
             
-            // _result is written outside the lock, so concurrent Set calls can race on it.
-            _result = result;
-            // Disposing the registration stops a later token cancellation from setting the default
-            // value.
-            _tokenRegistration?.Dispose();
             lock (_waits)
             {
+                // _result is written under the lock, so a waiter that takes the pending signal gets
+                // the value of the Set that left it.
+                _result = result;
                 if (_waits.Count > 0)
                 {
                     toRelease = _waits.Dequeue();

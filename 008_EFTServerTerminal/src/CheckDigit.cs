@@ -44,7 +44,9 @@ namespace EFTServer.Terminal
             // Example "18": 8 is taken as is and 1 is doubled to 2, giving 10, which is 0. The
             // input is returned unchanged.
             if (sum == 0) return value;
-            return value.Substring(0, value.Length - 1) + sum;
+            // The sum counted the digit being replaced, so that digit is added back: "79927398714"
+            // gives 9, and 9 + 4 makes the check digit 3.
+            return value.Substring(0, value.Length - 1) + (sum + digits[digits.Length - 1]) % 10;
         }
     }
 }

@@ -81,13 +81,16 @@ namespace EFTServer.Terminal
         {
             Logging.WriteToLog("EFT Init");
 
-            if (IsBusy)
+            lock (_busyLock)
             {
-                throw new ApplicationException(
-                    "OpenDevice called while another terminal function is still busy {87DBFAEA-3686-4e0a-BCC1-296564A6E1C8}");
-            }
+                if (IsBusy)
+                {
+                    throw new ApplicationException(
+                        "OpenDevice called while another terminal function is still busy {87DBFAEA-3686-4e0a-BCC1-296564A6E1C8}");
+                }
 
-            IsBusy = true;
+                IsBusy = true;
+            }
 
             try
             {
@@ -299,6 +302,8 @@ namespace EFTServer.Terminal
         private async Task<bool> StartKeepAliveTask()
         {
             Logging.WriteToLog("Keep Alive thread started");
+            // A loop left from an earlier Init ends before this one takes its place.
+            _keepAliveTaskToken?.Cancel();
             _keepAliveTaskToken = new CancellationTokenSource();
             var token = _keepAliveTaskToken.Token;
             try
@@ -362,11 +367,14 @@ namespace EFTServer.Terminal
             CancellationToken token)
         {
             // Returns Busy instead of waiting; callers must retry themselves. The check and the
-            // set are two separate locks, so two callers racing here can both pass.
-            if (IsBusy)
-                return resultBase.SetResult(TransactionResultEnum.Busy, null, ConfigRes.DeviceBusy);
+            // set share one lock, so of two callers racing here only one passes.
+            lock (_busyLock)
+            {
+                if (IsBusy)
+                    return resultBase.SetResult(TransactionResultEnum.Busy, null, ConfigRes.DeviceBusy);
 
-            IsBusy = true;
+                IsBusy = true;
+            }
 
             TransactionResult result = null;
 
@@ -417,9 +425,8 @@ namespace EFTServer.Terminal
                 // Opening Transaction
                 _eJournal?.OpenTransaction(businessDate, DateTime.Now, transactionType, resultBase.AmountInCents, resultBase.ReceiptNumber,
                     Config.LanguageCode);
-                // The journal is always opened with "EN" while the eJournal uses the configured
-                // language code.
-                _journal.OpenTransaction(businessDate, DateTime.Now, transactionType, resultBase.AmountInCents, resultBase.ReceiptNumber, "EN");
+                _journal.OpenTransaction(businessDate, DateTime.Now, transactionType, resultBase.AmountInCents, resultBase.ReceiptNumber,
+                    Config.LanguageCode);
 
                 // Start action
                 Logging.WriteToLog("Starting Action");
@@ -540,7 +547,7 @@ namespace EFTServer.Terminal
         private async Task<TransactionResult> ShowManuallyApproveDialog(IDisplay display, IPrinter printer, int? amountInCents, string receiptNumber)
         {
             // The wait has no timeout or token, so the transaction stays busy until the operator
-            // presses Yes or No.
+            // presses Yes or No; without a display no one can, and the result stays Unknown.
             var buttonPressed = new AsyncAutoResetEvent(false);
             TransactionResult transactionResult = new TransactionResult(TransactionResultEnum.Unknown, ConfigRes.TransactionResultUnknown, receiptNumber);
             List<IButton> buttons = new List<IButton>
@@ -595,17 +602,21 @@ namespace EFTServer.Terminal
 
             // The result is set inside the button handler before the event is released, so the
             // value read below is the operator's choice.
-            await buttonPressed.WaitOne().ConfigureAwait(false);
+            if (display != null)
+                await buttonPressed.WaitOne().ConfigureAwait(false);
 
             return transactionResult;
         }
 
         public async Task<List<string>> TerminalInfo(CancellationToken token)
         {
-            if (IsBusy)
-                return new List<string>();
+            lock (_busyLock)
+            {
+                if (IsBusy)
+                    return new List<string>();
 
-            IsBusy = true;
+                IsBusy = true;
+            }
 
             try
             {
@@ -753,10 +764,13 @@ namespace EFTServer.Terminal
             Logging?.WriteToLog("Disconnect");
 
             // A busy terminal is not disconnected; the keep-alive task keeps running in that case.
-            if (IsBusy)
-                return;
+            lock (_busyLock)
+            {
+                if (IsBusy)
+                    return;
 
-            IsBusy = true;
+                IsBusy = true;
+            }
 
             try
             {

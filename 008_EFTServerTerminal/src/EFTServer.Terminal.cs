@@ -148,8 +148,8 @@ namespace EFTServer.Terminal
 			string t1 = text1 ?? "";
 			string t2 = text2 ?? "";
 			// The left text keeps its full length; the right text is cut to fit and right-aligned.
-			// If the left text is longer than size, length goes negative and Substring throws.
-			int length = size - t1.Length;
+			// If the left text fills the line, no room is left for the right text.
+			int length = Math.Max(0, size - t1.Length);
 			if (t2.Length > length)
 			{
 				t2 = t2.Substring(0, length);

@@ -1,6 +1,8 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using EFTServer.Terminal;
 using Xunit;
 
@@ -22,6 +24,7 @@ namespace EFTServer.Tests
         public void LuhnFillsTheCheckDigit()
         {
             Assert.Equal("79927398713", CheckDigit.Luhn("79927398710"));
+            Assert.Equal("79927398713", CheckDigit.Luhn("79927398714"));
             Assert.Null(CheckDigit.Luhn("12a"));
         }
 
@@ -90,6 +93,40 @@ namespace EFTServer.Tests
             Assert.Equal(ReceiptOutputEnum.separate, converter.ConvertFrom("Separate"));
             Assert.Equal(ReceiptOutputEnum.integrated, converter.ConvertFrom("integrated"));
             Assert.Equal(0, converter.ConvertFrom(" "));
+        }
+    }
+
+    public class AsyncAutoResetEventTests
+    {
+        [Fact]
+        public async Task AReleasedWaitsTokenNoLongerCancelsTheNextWaiter()
+        {
+            var signal = new AsyncAutoResetEvent(false);
+            var source = new CancellationTokenSource();
+            var first = signal.WaitOne(source.Token);
+            signal.Set();
+            await first;
+
+            var next = signal.WaitOne();
+            source.Cancel();
+            signal.Set();
+            await next;
+        }
+
+        [Fact]
+        public async Task AnEarlierWaitsTokenLeavesNoDefaultSignal()
+        {
+            var signal = new AsyncAutoResetEvent<int>();
+            var first = new CancellationTokenSource();
+            var waits = new[] { signal.WaitOne(first.Token), signal.WaitOne(new CancellationTokenSource().Token) };
+            signal.Set(1);
+            signal.Set(2);
+            Assert.Equal(new[] { 1, 2 }, await Task.WhenAll(waits));
+
+            first.Cancel();
+            var next = signal.WaitOne();
+            signal.Set(3);
+            Assert.Equal(3, await next);
         }
     }
 

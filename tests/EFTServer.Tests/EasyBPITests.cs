@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -45,6 +47,26 @@ namespace EFTServer.Tests
                 var result = await h.Eft.StartPayment(h.Display, h.Printer, false, 200000, "1000000045", DateTime.Now, CancellationToken.None);
                 Assert.Equal(TransactionResultEnum.Failed, result.Result);
                 Assert.Contains("DECLINED: LIMIT EXCEEDED", result.Message);
+            }
+        }
+
+        [Fact]
+        public async Task InitTakesTheSettingsFileBesideThePlugin()
+        {
+            var (terminal, config) = ProgramHarness.Plugin("EasyBPI");
+            var file = Path.Combine(Path.GetDirectoryName(terminal.GetType().Assembly.Location), "Settings", "Terminal.config");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "<EFTConfiguration><Directory>BPI</Directory><EasyBPIHost>Host.exe</EasyBPIHost><IP>127.0.0.1</IP><Port>7000</Port></EFTConfiguration>");
+            try
+            {
+                var log = new List<string>();
+                terminal.OnLogLine = (message, ex, path, method, line) => log.Add(message);
+                Assert.True(await terminal.Init("EasyBPI", new ZenroNo.SocketLocalCreator(), config, false, null));
+                Assert.Contains("EasyBPI stand-in: Host.exe in BPI, 127.0.0.1:7000, COM1", log);
+            }
+            finally
+            {
+                File.Delete(file);
             }
         }
 

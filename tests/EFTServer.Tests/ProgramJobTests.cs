@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -106,6 +107,42 @@ namespace EFTServer.Tests
         }
 
         [Fact]
+        public async Task WithoutADisplayAFailedPaymentStaysUnknown()
+        {
+            using (var h = await ProgramHarness.Start(new ThrowingTerminal(), new Terminal.Dummy.Configuration(null)))
+            {
+                var payment = h.Eft.StartPayment(null, h.Printer, false, 100, NewReceiptNumber(), DateTime.Now, CancellationToken.None);
+                Assert.Same(payment, await Task.WhenAny(payment, Task.Delay(10000)));
+                Assert.Equal(TransactionResultEnum.Unknown, (await payment).Result);
+            }
+        }
+
+        [Fact]
+        public async Task EnterAndEscKeepTheirButtonsWhileTheTimerRuns()
+        {
+            using (var h = new ProgramHarness(new DemoTerminal(), new Configuration(null)))
+            {
+                h.Display.ShowWindow();
+                h.Display.Update("Please verify the signature", null, new EFTButton(EFTButtonPosition.Middle, "Deny", null, 0, false, true),
+                    new EFTButton(EFTButtonPosition.Right, "Approve", null, 30, true, false));
+                await Task.Delay(1500);
+                Assert.True(h.Display.InvokeOnMainThread(() =>
+                    h.Display.AcceptButton == h.Display.btnCustomRight.Button && h.Display.CancelButton == h.Display.btnCustomMiddle.Button));
+                h.Display.HideWindow();
+            }
+        }
+
+        [Fact]
+        public void TheJournalOfEarlyJanuaryIsLoaded()
+        {
+            // 1 January 2027 is still in week 52 of 2026, 10 January in week 2.
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "EFTServer.Tests.Journal")).FullName;
+            File.WriteAllText(Path.Combine(folder, "20270152.journal.xml"), "<Journal><Transaction id=\"1 Jan\" Date=\"20270101\" Time=\"100000\" /></Journal>");
+            File.WriteAllText(Path.Combine(folder, "20270102.journal.xml"), "<Journal><Transaction id=\"10 Jan\" Date=\"20270110\" Time=\"100000\" /></Journal>");
+            Assert.Equal(new[] { "1 Jan", "10 Jan" }, JournalTransaction.Load(folder, new DateTime(2027, 1, 1), new DateTime(2027, 1, 14)).Select(t => t.Id));
+        }
+
+        [Fact]
         public async Task AJobTheTerminalLacksIsNotSupported()
         {
             using (var h = await ProgramHarness.Start(new Terminal.Dummy.DummyTerminal(), new Terminal.Dummy.Configuration(null)))
@@ -115,6 +152,35 @@ namespace EFTServer.Tests
                 Assert.Equal(ConfigRes.MethodNotSupported, result.Message);
             }
         }
+    }
+
+    /// <summary>
+    /// A terminal whose payment fails with an exception, so that EFT asks for the result.
+    /// </summary>
+    [EFTTerminal("Throwing", TerminalType.Geintegreerd, TerminalSupport.Payment)]
+    public class ThrowingTerminal : ITerminal
+    {
+        public string Id { get; set; }
+        public bool IsBusy => false;
+        public RecoveryDelegate OnRecovery { set { } }
+        public DisplayMessageDelegate OnDisplayMessage { set { } }
+        public JournalPrinterDelegate OnJournalPrinter { set { } }
+        public EJournalDelegate OnEJournal { set { } }
+        public PrintReceiptDelegate OnPrintReceipt { set { } }
+        public LogLineDelegate OnLogLine { set { } }
+        public bool Connected => true;
+        public Action OnStateChanged { get; set; }
+        public void WebCallback(string json) { }
+        public Task<TransactionResult> SendPayment(int amountInCents, IBucket bucket, CancellationToken abortToken) => throw new IOException("Line dropped");
+        public Task<TransactionResult> SendRefund(int amountInCents, IBucket bucket, CancellationToken abortToken) => throw new NotSupportedException();
+        public Task<TransactionResult> SendReprint(IBucket bucket, CancellationToken abortToken) => throw new NotSupportedException();
+        public Task<TransactionResult> SendReconciliation(IBucket bucket, CancellationToken abortToken) => throw new NotSupportedException();
+        public Task<ReconciliationReport> ReconciliationReport(IBucket bucket, CancellationToken abortToken) => throw new NotSupportedException();
+        public Task<List<string>> TerminalInfo(CancellationToken abortToken) => throw new NotSupportedException();
+        public Task<bool> Init(string id, ZenroNo.ISocketCreator socketCreator, IConfiguration configuration, bool testEnvironment, ITerminalHost terminalHost) => Task.FromResult(true);
+        public Task<bool> Connect(CancellationToken abortToken) => Task.FromResult(true);
+        public Task<bool> Disconnect() => Task.FromResult(true);
+        public void Dispose() { }
     }
 
     public class ProgramPartsTests

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ZenroNo;
@@ -38,6 +39,7 @@ namespace EFTServer.Terminal.Demo
         /// reprint before that prints a sample sale.
         /// </summary>
         private IEnumerable<EFTReceipt> _lastSaleReceipt;
+        private int _lastSaleAmount = 100;
 
         public string Id { get; set; }
 
@@ -180,9 +182,9 @@ namespace EFTServer.Terminal.Demo
                 try
                 {
                     IsBusy = true;
-                    var lines = _lastSaleReceipt ?? FakeSaleBon(100, "123");
+                    var lines = _lastSaleReceipt ?? FakeSaleBon(_lastSaleAmount, "123");
                     foreach (var line in lines) OnPrintReceipt?.Invoke(this, line);
-                    return new TransactionResult(TransactionResultEnum.Success, "", "123", 1, lines, CardType.LetOSDecide);
+                    return new TransactionResult(TransactionResultEnum.Success, "", lines.First().ReceiptNumber, _lastSaleAmount, lines, CardType.LetOSDecide);
                 }
                 finally
                 {
@@ -265,6 +267,7 @@ namespace EFTServer.Terminal.Demo
                     // The receipt is stored before printing, so a reprint returns it even if a
                     // print callback throws.
                     _lastSaleReceipt = lines;
+                    _lastSaleAmount = amountInCents;
 
                     foreach (var line in lines) OnPrintReceipt?.Invoke(this, line);
 
@@ -379,6 +382,7 @@ namespace EFTServer.Terminal.Demo
                         // Refund receipts also become the last receipt, so a reprint after a
                         // refund prints the refund.
                         _lastSaleReceipt = lines;
+                        _lastSaleAmount = amountInCents;
 
                         foreach (var line in lines) OnPrintReceipt?.Invoke(this, line);
 

@@ -160,7 +160,7 @@ namespace EFTServer.Terminal.Test
                     // "123", whatever the bucket holds.
                     var receipt = FakeSaleBon(100, "123");
                     OnPrintReceipt?.Invoke(this, receipt);
-                    return new TransactionResult(TransactionResultEnum.Success, "", "123", 1, receipt, CardType.CreditMASTER);
+                    return new TransactionResult(TransactionResultEnum.Success, "", "123", 100, receipt, CardType.CreditMASTER);
                 }
                 finally
                 {
