@@ -159,7 +159,12 @@ namespace EFTServer.Comm.Tlv
 
             if (size > 8) size = 8;
 
-            if (BitConverter.IsLittleEndian) Array.Reverse(data);
+            // The bytes are reversed in a copy, so the caller's array stays as it was.
+            if (BitConverter.IsLittleEndian)
+            {
+                data = (byte[]) data.Clone();
+                Array.Reverse(data);
+            }
 
             switch (size)
             {

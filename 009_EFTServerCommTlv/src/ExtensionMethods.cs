@@ -7,12 +7,13 @@ namespace EFTServer.Comm.Tlv
         public static uint WriteBytes(this Stream stream,byte[] data, int offset, int count)
         {
             stream.Write(data, offset, count);
-            return (uint)(count - offset);
+            return (uint)count;
         }
 
         public static bool ContainsArray(this byte[] buffer, byte[] header)
         {
             var s = buffer.Length - header.Length;
+            if (s < 0) return false;
 
             for (var i = 0; i != header.Length; ++i)
             {

@@ -25,14 +25,29 @@ namespace EFTServer.Comm.Tlv
         public Task<T> WaitFor<T>(MessageType messageType, CancellationToken token, int timeoutInMs = 0) where T : ITlvMessage
         {
             var finished = new AsyncAutoResetEvent<T>();
-            One(messageType, message =>
+            Action<ITlvMessage> handler = message =>
             {
                 finished.Set((T) message);
+            };
+            One(messageType, handler);
+
+            var timeout = timeoutInMs > 0 ? new CancellationTokenSource(timeoutInMs) : null;
+            var linked = timeout != null ? CancellationTokenSource.CreateLinkedTokenSource(timeout.Token, token) : null;
+            var ct = linked?.Token ?? token;
+
+            // A wait that ends without the message (timeout or cancel) takes its handler out, and
+            // the token sources end with the wait.
+            var wait = finished.WaitOne(ct);
+            wait.ContinueWith(_ =>
+            {
+                lock (_messageHandlersLock)
+                {
+                    _messageHandlers.RemoveAll(h => h.Handler == handler);
+                }
+                linked?.Dispose();
+                timeout?.Dispose();
             });
-
-            var ct = timeoutInMs > 0 ? CancellationTokenSource.CreateLinkedTokenSource(new CancellationTokenSource(timeoutInMs).Token, token).Token : token;
-
-            return finished.WaitOne(ct);
+            return wait;
         }
 
         public void On<T>(MessageType messageType, Action<T> action) where T : ITlvMessage

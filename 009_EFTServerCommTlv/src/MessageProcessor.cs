@@ -73,16 +73,16 @@ namespace EFTServer.Comm.Tlv
             //Fill up the buffer
             if (await ReadEntireBuffer(stream, buffer, token).ConfigureAwait(false) == 0) return false;
 
+            var next = new byte[1];
             while(!buffer.ContainsArray(header))
             {
                 //Shift
                 Array.Copy(buffer, 1, buffer, 0, buffer.Length - 1);
-                var b = ((Stream) stream).ReadByte();
-
-                if (b == -1) return false;
+                //Read as the buffer was filled, so a cancelled token ends the search
+                if (await ReadEntireBuffer(stream, next, token).ConfigureAwait(false) == 0) return false;
 
                 //Read next byte to fill buffer
-                buffer[buffer.Length - 1] = (byte) b;
+                buffer[buffer.Length - 1] = next[0];
             }
 
             return true;

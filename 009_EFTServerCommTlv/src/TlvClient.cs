@@ -100,10 +100,10 @@ namespace EFTServer.Comm.Tlv
                 comm.OnDisconnected -= CommOnDisconnected;
             }
 
-            // This is set to null even when the event comes from a comm that has already been
-            // replaced. After that, requests wait in WaitForOfflineClient until UpdateComm runs
-            // again.
-            _comm = null;
+            // Only the comm that reported the disconnect is cleared, so a late event from a comm
+            // that has already been replaced leaves the replacement in place. After a clear,
+            // requests wait in WaitForOfflineClient until UpdateComm runs again.
+            Interlocked.CompareExchange(ref _comm, null, comm);
         }
 
         /// <summary>
@@ -152,9 +152,9 @@ namespace EFTServer.Comm.Tlv
                 Amount = amount,
                 TransactionResult = transactionResult
             };
-            // No timeout or disposal token is used; if no comm is ever attached, this waits
-            // indefinitely.
-            return SendMessage(body, CancellationToken.None);
+            // No timeout is used; if no comm is attached, this waits until one is or until the
+            // client is disposed.
+            return SendMessage(body, _objectDisposedTokenSource.Token);
         }
 
         public async Task<CancelResponse> Cancel(CancelReason cancelReason)

@@ -108,7 +108,10 @@ namespace EFTServer.Comm.Tlv
 
             // ToList takes a copy because Bye may raise disconnect handlers that remove entries
             // from _clients during the loop.
-            foreach (var client in _clients.ToList())
+            List<KeyValuePair<string, TlvClient>> clients;
+            lock (_clients)
+                clients = _clients.ToList();
+            foreach (var client in clients)
                 await client.Value.Bye(ByeReason.Reconnect).ConfigureAwait(false);
         }
 
@@ -118,7 +121,12 @@ namespace EFTServer.Comm.Tlv
             {
                 while (!token.IsCancellationRequested)
                 {
-                    foreach (TlvClientComm client in _clientConnections.ToList())
+                    // The lists are copied under their locks, as connections come and go on other
+                    // threads.
+                    List<TlvClientComm> connections;
+                    lock (_clientConnections)
+                        connections = _clientConnections.ToList();
+                    foreach (TlvClientComm client in connections)
                     {
                         // A KeepAliveinterval of 0 turns off the timeout for that connection.
                         if (client.KeepAliveinterval != 0)
@@ -137,14 +145,18 @@ namespace EFTServer.Comm.Tlv
                         }
                     }
 
-                    foreach (var client in _clients.ToList())
+                    List<KeyValuePair<string, TlvClient>> clients;
+                    lock (_clients)
+                        clients = _clients.ToList();
+                    foreach (var client in clients)
                     {
                         // A terminal is disposed once 10 s pass after LastCommSeen. This is
                         // independent of the keep-alive interval.
                         if (DateTime.Now - client.Value.LastCommSeen > TimeSpan.FromSeconds(10))
                         {
                             WriteToLog("Client has been offline too long, Disposing it: " + client.Value?.TerminalId);
-                            _clients.Remove(client.Key);
+                            lock (_clients)
+                                _clients.Remove(client.Key);
                             // The entry is removed before Dispose and the event, so handlers never
                             // see a disposed client that is still registered.
                             client.Value.Dispose();
@@ -175,28 +187,35 @@ namespace EFTServer.Comm.Tlv
             var clientComm = new TlvClientComm(tcpClient, _onLogLine);
             // The connection is added before any TerminalId is known. It is removed again only in
             // OnDisconnected.
-            _clientConnections.Add(clientComm);
+            lock (_clientConnections)
+                _clientConnections.Add(clientComm);
             clientComm.OnConnected += clientComm2 =>
                                       {
                                           string terminalId = clientComm2.TerminalId;
+                                          TlvClient client;
 
                                           // Matching is by TerminalId alone, so a second
                                           // connection with an ID already in use takes over that
                                           // existing client.
-                                          if (_clients.ContainsKey(terminalId))
+                                          lock (_clients)
                                           {
-                                              //the device is alive
-                                              WriteToLog("Client " + terminalId + " still alive, reconnecting...");
-                                              _clients[terminalId].UpdateComm(clientComm2);
-                                          }
-                                          else
-                                          {
-                                              //create new device
-                                              WriteToLog("Creating new client " + terminalId + "...");
-                                              _clients.Add(clientComm2.TerminalId, new TlvClient(clientComm2, _onLogLine));
+                                              if (_clients.ContainsKey(terminalId))
+                                              {
+                                                  //the device is alive
+                                                  WriteToLog("Client " + terminalId + " still alive, reconnecting...");
+                                                  _clients[terminalId].UpdateComm(clientComm2);
+                                              }
+                                              else
+                                              {
+                                                  //create new device
+                                                  WriteToLog("Creating new client " + terminalId + "...");
+                                                  _clients.Add(clientComm2.TerminalId, new TlvClient(clientComm2, _onLogLine));
+                                              }
+
+                                              client = _clients[terminalId];
                                           }
 
-                                          OnClientConnected?.Invoke(_clients[terminalId]);
+                                          OnClientConnected?.Invoke(client);
                                       };
 
             clientComm.OnDisconnected += (clientComm2, proper) =>
@@ -210,10 +229,17 @@ namespace EFTServer.Comm.Tlv
                                                  {
                                                      WriteToLog("Client " + clientComm2.TerminalId + " disconnected");
 
-                                                     if (_clients.TryGetValue(clientComm2.TerminalId, out TlvClient client))
+                                                     TlvClient client;
+                                                     lock (_clients)
                                                      {
-                                                         _clients.Remove(clientComm2.TerminalId);
+                                                         if (_clients.TryGetValue(clientComm2.TerminalId, out client))
+                                                             _clients.Remove(clientComm2.TerminalId);
+                                                     }
+
+                                                     if (client != null)
+                                                     {
                                                          client.Dispose();
+                                                         OnClientDisconnected?.Invoke(client);
                                                      }
                                                  }
                                                  else
@@ -228,7 +254,8 @@ namespace EFTServer.Comm.Tlv
 
                                              // This runs after the try/catch, so the connection is
                                              // removed even when the disposal above throws.
-                                             _clientConnections.Remove(clientComm2);
+                                             lock (_clientConnections)
+                                                 _clientConnections.Remove(clientComm2);
                                          };
 
             return clientComm.ReceiveMessages(token);

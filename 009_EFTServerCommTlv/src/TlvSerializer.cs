@@ -239,7 +239,7 @@ namespace EFTServer.Comm.Tlv
                 case TlvHexNumberAttribute _:
                     return new TlvBlock(tlvAttr.Tag, Conversions.UInt64ToHex(Tools.Convert<ulong?>(val), tlvAttr.Size / 2));
                 case TlvBitFieldAttribute _:
-                    return new TlvBlock(tlvAttr.Tag, Conversions.UInt64ToHex(Tools.Convert<ushort?>(val), tlvAttr.Size / 8));
+                    return new TlvBlock(tlvAttr.Tag, Conversions.UInt64ToHex(Tools.Convert<ulong?>(val), tlvAttr.Size / 8));
                 case TlvASCIIStringAttribute _:
                     return new TlvBlock(tlvAttr.Tag, Conversions.StringToBcd(Tools.Convert<string>(val)));
                 case TlvDateTimeAttribute _:

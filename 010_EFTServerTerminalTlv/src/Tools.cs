@@ -13,11 +13,11 @@ public static class Tools
         // 999999 is the "no card recognised" value that every matcher returns and that the filters
         // below skip.
         var result = (CardType)999999;
-        // Each receipt with lines overwrites the result, so the last non-empty receipt decides the
-        // card type even if an earlier one matched and this one did not.
+        // The first receipt that names a card decides the card type; later receipts that name
+        // none leave it as it is.
         foreach (var receipt in receipts)
         {
-            if (receipt.Lines.Count() > 0)
+            if (receipt.Lines.Count() > 0 && result == (CardType)999999)
             {
 
                 // Across all lines, a recognised application id wins over any printed brand name;

@@ -66,7 +66,8 @@ namespace EFTServer.Comm.Vx820
                         return OutResult.Success;
                     break;
             }
-            return OutResult.Success;
+            // A handler that fails, or none at all, tells the device the output did not succeed.
+            return OutResult.Failure;
         }
 
         public async Task<CardServiceResponse> AbortRequest(int requestId)
@@ -245,9 +246,10 @@ namespace EFTServer.Comm.Vx820
 
         private async Task StartListeningForDeviceRequests(CancellationTokenSource tokenSource, int receiveTimeout)
         {
+            TcpListener tcpListener = null;
             try
             {
-                TcpListener tcpListener = new TcpListener(_socketCreator, IPAddress.Any, _listeningPort);
+                tcpListener = new TcpListener(_socketCreator, IPAddress.Any, _listeningPort);
                 tcpListener.Start();
                 using (var registration = tokenSource.Token.Register(() =>
                 {
@@ -286,6 +288,12 @@ namespace EFTServer.Comm.Vx820
             catch (Exception ex)
             {
                 WriteToLog("StartListeningForDeviceRequests: " + ex.Message, ex);
+            }
+            finally
+            {
+                // A request that fails to read or answer ends the loop before the token does; the
+                // port is released here then.
+                tcpListener?.Stop();
             }
         }
 

@@ -73,6 +73,20 @@ namespace EFTServer.Tests
         }
 
         [Fact]
+        public async Task ClosingTheLineAfterAByeIsAStateChange()
+        {
+            using (var h = await Start())
+            {
+                await h.Eft.TerminalInfo(CancellationToken.None);
+                var changed = new TaskCompletionSource<bool>();
+                h.Eft.OnStateChanged = _ => changed.TrySetResult(true);
+                // Disposing the terminal says bye; the terminal answers and closes the line.
+                h.Eft.Terminal.Dispose();
+                Assert.Same(changed.Task, await Task.WhenAny(changed.Task, Task.Delay(5000)));
+            }
+        }
+
+        [Fact]
         public async Task ACancelledPaymentIsAborted()
         {
             using (var h = await Start())
@@ -84,6 +98,48 @@ namespace EFTServer.Tests
                 Assert.Equal(TransactionResultEnum.Aborted, result.Result);
                 Assert.Contains("CANCELLED", h.JournalRows);
             }
+        }
+
+        [Fact]
+        public void TheCardTypeIsTakenFromTheReceiptThatNamesIt()
+        {
+            EFTReceipt Receipt(ReceiptType type, string line) => new EFTReceipt("1", type, new[] { new PrintLine(line, false, false, false) }, true);
+            Assert.Equal(CardType.CreditVISA, Terminal.Tlv.Tools.ExtractCardType(new[] { Receipt(ReceiptType.CustomerReceipt, "VISA"), Receipt(ReceiptType.MerchantReceipt, "TOTAL 12.34") }));
+        }
+
+        [Fact]
+        public void WritesAndConversionsLeaveTheirInputAsItWas()
+        {
+            var data = new byte[] { 1, 2 };
+            Assert.Equal(258ul, Conversions.BytesToUInt64(data, 2));
+            Assert.Equal(258ul, Conversions.BytesToUInt64(data, 2));
+            Assert.Equal(3u, new System.IO.MemoryStream().WriteBytes(new byte[] { 9, 8, 7, 6, 5 }, 2, 3));
+        }
+
+        [Fact]
+        public async Task ACancelledTokenEndsTheSearchForAFrame()
+        {
+            var creator = new ZenroNo.SocketLocalCreator();
+            var listener = new ZenroNo.Wrapper.TcpListener(creator, ZenroNo.Wrapper.IPAddress.Parse("127.0.0.1"), 0);
+            listener.Start();
+            var accept = listener.AcceptTcpClientAsync();
+            using (var client = new ZenroNo.Wrapper.TcpClient(creator))
+            using (var cancel = new CancellationTokenSource())
+            {
+                await client.ConnectAsync("127.0.0.1", ((ZenroNo.Wrapper.IPEndPoint) listener.LocalEndpoint).Port);
+                using (var server = await accept)
+                {
+                    var noise = System.Text.Encoding.ASCII.GetBytes("no frame here");
+                    client.GetStream().Write(noise, 0, noise.Length);
+                    var search = MessageProcessor.ExtractMessage(server.GetStream(), cancel.Token);
+                    await Task.Delay(300);
+                    cancel.Cancel();
+                    client.GetStream().Write(noise, 0, 1);
+                    Assert.Same(search, await Task.WhenAny(search, Task.Delay(5000)));
+                    Assert.Empty(await search);
+                }
+            }
+            listener.Stop();
         }
 
         /// <summary>

@@ -1,6 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Text;
+using System.Xml.Serialization;
+using EFTServer.Comm.Vx820;
+using EFTServer.Comm.Vx820.Commands;
 using System.Threading;
 using System.Threading.Tasks;
 using EFTServer.Terminal;
@@ -68,6 +74,57 @@ namespace EFTServer.Tests
                 var result = await h.Eft.StartPayment(h.Display, h.Printer, false, 20000, "1000000060", DateTime.Now, CancellationToken.None);
                 Assert.Equal(TransactionResultEnum.Failed, result.Result);
                 Assert.Contains("DECLINED: LIMIT EXCEEDED", result.Message);
+            }
+        }
+
+        /// <summary>
+        /// While the device waits for a card, an output that no handler takes is answered as failed,
+        /// and a request that cannot be read ends the listening but frees its port for the next
+        /// payment.
+        /// </summary>
+        [Fact]
+        public async Task DeviceRequestsThatFailAreAnsweredAndFreeThePort()
+        {
+            using (var h = await Start())
+            {
+                var first = h.Eft.StartPayment(h.Display, h.Printer, false, 700, "1000000086", DateTime.Now, CancellationToken.None);
+                while (!h.JournalRows.Any(r => r.StartsWith("PAY 7.00 EUR")))
+                    await Task.Delay(50);
+
+                var output = new DeviceRequest.DeviceRequestOutput { OutDeviceTargetXml = "EJournal", TextLine = new List<DeviceRequest.DeviceRequestOutput.DeviceRequestOutputTextLine>() };
+                var text = new StringWriter();
+                new XmlSerializer(typeof(DeviceRequest)).Serialize(text, new DeviceRequest { WorkstationID = "TEST", RequestID = "1", RequestType = "Output", Output = output });
+                var reply = (DeviceResponse) new XmlSerializer(typeof(DeviceResponse)).Deserialize(new StringReader(ToListeningPort(text.ToString())));
+                Assert.Equal(OverallResult.Failure, reply.OverallResult);
+                ToListeningPort("<nonsense/>");
+
+                Assert.Same(first, await Task.WhenAny(first, Task.Delay(20000)));
+                var next = h.Eft.StartPayment(h.Display, h.Printer, false, 20000, "1000000094", DateTime.Now, CancellationToken.None);
+                Assert.Same(next, await Task.WhenAny(next, Task.Delay(20000)));
+                Assert.Contains("DECLINED: LIMIT EXCEEDED", (await next).Message);
+            }
+        }
+
+        /// <summary>
+        /// One message to the plug-in's listening port as the device sends it; the answer, if any.
+        /// </summary>
+        private static string ToListeningPort(string xml)
+        {
+            using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", 14102))
+            using (var stream = client.GetStream())
+            {
+                var data = Encoding.UTF8.GetBytes(xml);
+                stream.Write(new[] { (byte) (data.Length >> 24), (byte) (data.Length >> 16), (byte) (data.Length >> 8), (byte) data.Length }, 0, 4);
+                stream.Write(data, 0, data.Length);
+                byte[] Read(int count)
+                {
+                    var buffer = new byte[count];
+                    for (int read = 0, n = 1; read < count && n > 0; read += n)
+                        n = stream.Read(buffer, read, count - read);
+                    return buffer;
+                }
+                var length = Read(4);
+                return Encoding.UTF8.GetString(Read((length[0] << 24) | (length[1] << 16) | (length[2] << 8) | length[3]));
             }
         }
 

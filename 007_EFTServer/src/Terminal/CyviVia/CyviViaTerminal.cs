@@ -607,7 +607,7 @@ namespace EFTServer.Terminal.CyviVia
 
         /// <summary>
         /// Blocks the calling thread until the operator presses Yes or No; if OnDisplayMessage is
-        /// unset, no buttons appear and WaitOne never returns.
+        /// unset, no buttons appear and the result stays Failed.
         /// </summary>
         private TransactionResult OnPaymentException(string exception, int amountInCents, string receiptNumber)
         {
@@ -617,11 +617,12 @@ namespace EFTServer.Terminal.CyviVia
 
             OnDisplayMessage?.Invoke(this, $"{ConfigRes.RetryOrManualApproveTransaction}", null, new IButton[]
             {
-                new EFTButton(EFTButtonPosition.Middle, ConfigRes.DlgYes, _ => { result = ToTransactionResult(_brivaLor.Recovery(new CyviViaTransactionResult(TransactionStatus.TransactionCallFailed, amountInCents, receiptNumber, null, null, TransactionStatus.InConsistentV1Response, null, false))); buttonPressed.Set(); }, 0, true, false),
+                new EFTButton(EFTButtonPosition.Middle, ConfigRes.DlgYes, _ => { try { result = ToTransactionResult(_brivaLor.Recovery(new CyviViaTransactionResult(TransactionStatus.TransactionCallFailed, amountInCents, receiptNumber, null, null, TransactionStatus.InConsistentV1Response, null, false))); } catch (Exception ex) { WriteToLog(ex.Message, ex); } buttonPressed.Set(); }, 0, true, false),
                 new EFTButton(EFTButtonPosition.Right, ConfigRes.DlgNo, _ => { result = new TransactionResult(TransactionResultEnum.Failed, "Unable to retreive transaction result", receiptNumber, amountInCents, CardType.Unknown); buttonPressed.Set(); }, 0, false, true)
             });
 
-            buttonPressed.WaitOne();
+            if (OnDisplayMessage != null)
+                buttonPressed.WaitOne();
 
             return result;
         }
