@@ -515,9 +515,10 @@ using System;
              string ip = message.TerminalWakeUpIpAddress;
              string port = message.TerminalWakeupIpPort;
              var connectResult = message.ConnectResultCode;
-             // Parse and Convert throw on a missing or malformed address or port, which ends the
-             // session before any result is handled.
-             _terminalWakeUpEndPoint = new IPEndPoint(IPAddress.Parse(ip), Convert.ToInt32(port));
+             // A reply without an address or port keeps the endpoint learned before; Parse and
+             // Convert throw on a malformed one, which ends the session before any result is handled.
+             if (!string.IsNullOrEmpty(ip) && !string.IsNullOrEmpty(port))
+                 _terminalWakeUpEndPoint = new IPEndPoint(IPAddress.Parse(ip), Convert.ToInt32(port));
              if (_terminalWakeUpEndPoint != null)
              {
                 // Not awaited: the wake-up runs in the background while the session continues.
