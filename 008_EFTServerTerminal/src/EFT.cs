@@ -44,6 +44,22 @@ namespace EFTServer.Terminal
             }
         }
 
+        /// <summary>
+        /// Sets busy and returns true, or returns false when already busy; the check and the set
+        /// share one lock.
+        /// </summary>
+        private bool TrySetBusy()
+        {
+            lock (_busyLock)
+            {
+                if (_bBusy)
+                    return false;
+
+                IsBusy = true;
+                return true;
+            }
+        }
+
         public Action<ITerminal, TransactionResult, IPrinter> OnRecovery { get; set; }
         public Action<ITerminal> OnStateChanged { get; set; }
 
@@ -81,15 +97,10 @@ namespace EFTServer.Terminal
         {
             Logging.WriteToLog("EFT Init");
 
-            lock (_busyLock)
+            if (!TrySetBusy())
             {
-                if (IsBusy)
-                {
-                    throw new ApplicationException(
-                        "OpenDevice called while another terminal function is still busy {87DBFAEA-3686-4e0a-BCC1-296564A6E1C8}");
-                }
-
-                IsBusy = true;
+                throw new ApplicationException(
+                    "OpenDevice called while another terminal function is still busy {87DBFAEA-3686-4e0a-BCC1-296564A6E1C8}");
             }
 
             try
@@ -368,13 +379,8 @@ namespace EFTServer.Terminal
         {
             // Returns Busy instead of waiting; callers must retry themselves. The check and the
             // set share one lock, so of two callers racing here only one passes.
-            lock (_busyLock)
-            {
-                if (IsBusy)
-                    return resultBase.SetResult(TransactionResultEnum.Busy, null, ConfigRes.DeviceBusy);
-
-                IsBusy = true;
-            }
+            if (!TrySetBusy())
+                return resultBase.SetResult(TransactionResultEnum.Busy, null, ConfigRes.DeviceBusy);
 
             TransactionResult result = null;
 
@@ -610,13 +616,8 @@ namespace EFTServer.Terminal
 
         public async Task<List<string>> TerminalInfo(CancellationToken token)
         {
-            lock (_busyLock)
-            {
-                if (IsBusy)
-                    return new List<string>();
-
-                IsBusy = true;
-            }
+            if (!TrySetBusy())
+                return new List<string>();
 
             try
             {
@@ -764,13 +765,8 @@ namespace EFTServer.Terminal
             Logging?.WriteToLog("Disconnect");
 
             // A busy terminal is not disconnected; the keep-alive task keeps running in that case.
-            lock (_busyLock)
-            {
-                if (IsBusy)
-                    return;
-
-                IsBusy = true;
-            }
+            if (!TrySetBusy())
+                return;
 
             try
             {

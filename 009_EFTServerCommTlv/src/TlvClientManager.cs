@@ -106,12 +106,9 @@ namespace EFTServer.Comm.Tlv
             // _listenTask is then null.
             await _listenTask.ConfigureAwait(false);
 
-            // ToList takes a copy because Bye may raise disconnect handlers that remove entries
+            // CopyClients takes a copy because Bye may raise disconnect handlers that remove entries
             // from _clients during the loop.
-            List<KeyValuePair<string, TlvClient>> clients;
-            lock (_clients)
-                clients = _clients.ToList();
-            foreach (var client in clients)
+            foreach (var client in CopyClients())
                 await client.Value.Bye(ByeReason.Reconnect).ConfigureAwait(false);
         }
 
@@ -145,10 +142,7 @@ namespace EFTServer.Comm.Tlv
                         }
                     }
 
-                    List<KeyValuePair<string, TlvClient>> clients;
-                    lock (_clients)
-                        clients = _clients.ToList();
-                    foreach (var client in clients)
+                    foreach (var client in CopyClients())
                     {
                         // A terminal is disposed once 10 s pass after LastCommSeen. This is
                         // independent of the keep-alive interval.
@@ -172,6 +166,12 @@ namespace EFTServer.Comm.Tlv
             {
                 WriteToLog("StartClientMonitoring exeption: " + ex.Message, ex);
             }
+        }
+
+        private List<KeyValuePair<string, TlvClient>> CopyClients()
+        {
+            lock (_clients)
+                return _clients.ToList();
         }
 
         private void WriteToLog(string message, Exception ex = null,
