@@ -1,6 +1,6 @@
 // Stand-in for a TLV payment terminal (no device here). "TlvDevice.exe [port] [limit]" connects to
-// EFTServer's listener on this machine (default port 4200) and speaks 009's frames and TLV
-// encoding through 009's own serializer. It says hello and answers each request from what it
+// EFTServer's listener on this machine (default port 4200) and speaks EFTServer.Comm.Tlv's
+// frames and TLV encoding through that library's serializer. It says hello and answers each request from what it
 // holds: a transaction shows "PAY (or REFUND) x.xx EUR / PRESENT CARD", waits a second for a
 // cancel and is approved with card holder, merchant and journal tickets, unless its amount is
 // above limit (default 1000.00), which is declined; the last tickets, the last transaction's

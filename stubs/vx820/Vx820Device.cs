@@ -1,5 +1,5 @@
 // Stand-in for a Vx820 payment terminal (no device here). "Vx820Device.exe [port] [listeningPort]
-// [limit]" listens on port (default 4100) for 011's requests: a 4-byte big-endian length, then
+// [limit]" listens on port (default 4100) for EFTServer.Comm.Vx820's requests: a 4-byte big-endian length, then
 // UTF-8 XML in the IXRetail namespace. For a payment, refund or reprint it first connects back to
 // the caller's listeningPort (default 4102) with display and receipt DeviceRequests, one a
 // connection, then answers the CardServiceResponse. Payments above limit (default 1000.00) are

@@ -8,7 +8,7 @@ using Xunit;
 namespace EFTServer.Tests
 {
     /// <summary>
-    /// 003's device manager and transactions against stubs/ctep (amounts above 1000.00 refused).
+    /// EFTServer.Comm.CTEP's device manager and transactions against stubs/ctep (amounts above 1000.00 refused).
     /// </summary>
     public class CtepTests : IClassFixture<CtepTests.Manager>
     {
