@@ -16,7 +16,7 @@ namespace EFTServer.Comm.CTEP
     /// These are sequential indices, not the terminal's brand ids. CardBrandIdentifier carries the
     /// ids that are actually parsed.
     /// </summary>
-    public enum CTEPCardBrandIdentifier1
+    public enum CTEPCardBrandIdentifier
     {
         Unknown = 0,
         Payconiq = 1,
@@ -271,9 +271,9 @@ namespace EFTServer.Comm.CTEP
                 var finished = new AutoResetEvent(false);
                 BalanceTerminalConsultationResult specialResult = null;
                 BalanceTerminalConsultationTransaction.send(Terminal, acquirerId,
-                    result1 =>
+                    result =>
                     {
-                        specialResult = result1;
+                        specialResult = result;
                         finished.Set();
                     });
                 // This blocks a thread-pool thread until the library's callback fires. If the
@@ -316,9 +316,9 @@ namespace EFTServer.Comm.CTEP
                 try { Terminal.resetTransaction(); } catch (Exception) { }
 
                 LastTransactionStatusTransaction.send(Terminal,
-                    result1 =>
+                    result =>
                     {
-                        specialResult = result1;
+                        specialResult = result;
                         finished.Set();
                     });
                 finished.WaitOne();

@@ -393,12 +393,12 @@ namespace EFTServer.Terminal.Adyen
       // The completion event is the only thing that ends the wait below; if OnCompleted never
       // fires, this method never returns.
       var completedEvent = new AsyncAutoResetEvent(false);
-      var eftReceipts2 = new List<EFTReceipt>();
+      var printedReceipts = new List<EFTReceipt>();
 
       transaction.OnPrintReceipt += receipts =>
         {
           var eftReceipts = Tools.ParseReceipts(receipts, receiptNumber).ToList();
-          eftReceipts2.AddRange(eftReceipts);
+          printedReceipts.AddRange(eftReceipts);
           PrintReceipts(eftReceipts);
           // The print confirmation runs on a new thread so the library callback returns before the
           // call back into the transaction.
@@ -492,7 +492,7 @@ namespace EFTServer.Terminal.Adyen
         cardType = CardTypeHelper.GetCardInfo(AID, cardTypeString);
       }
 
-      return new TransactionResult(result, message, receiptNumber, amountInCents, eftReceipts2, cardType);
+      return new TransactionResult(result, message, receiptNumber, amountInCents, printedReceipts, cardType);
     }
   }
 }

@@ -62,8 +62,7 @@ namespace EFTServer.Terminal
 
 		public EnumDescriptionConverter(Type type) : base(type)
 		{
-			Type type2 = Nullable.GetUnderlyingType(type);
-			_enumType = type2 != null ? type2 : type;
+			_enumType = Nullable.GetUnderlyingType(type) ?? type;
 			
 		}
 		
@@ -328,38 +327,38 @@ namespace EFTServer.Terminal
 			{
 
 			}
-			public TransactionResult(TransactionResultEnum result2, string message, string receiptNumber) : this(result2,  message, receiptNumber, CardType.Unknown)
+			public TransactionResult(TransactionResultEnum result, string message, string receiptNumber) : this(result,  message, receiptNumber, CardType.Unknown)
 			{
 
 			}
-			public TransactionResult(TransactionResultEnum result2, string message, string receiptNumber, CardType cardType = CardType.Unknown) : this(result2, message, receiptNumber, null, (IEnumerable<EFTReceipt>) null, cardType)
+			public TransactionResult(TransactionResultEnum result, string message, string receiptNumber, CardType cardType = CardType.Unknown) : this(result, message, receiptNumber, null, (IEnumerable<EFTReceipt>) null, cardType)
 			{
 
 			}
 			/// <summary>
 			/// A null receipt still yields a one-element list containing null.
 			/// </summary>
-			public TransactionResult(TransactionResultEnum result2, string message, string receiptNumber, EFTReceipt receipt, CardType cardType = CardType.Unknown) : this(result2, message, receiptNumber, null, new[] {receipt}, cardType)
+			public TransactionResult(TransactionResultEnum result, string message, string receiptNumber, EFTReceipt receipt, CardType cardType = CardType.Unknown) : this(result, message, receiptNumber, null, new[] {receipt}, cardType)
 			{
 
 			}
-			public TransactionResult(TransactionResultEnum result2, string message, string receiptNumber, IEnumerable<EFTReceipt> receipts, CardType cardType = CardType.Unknown) : this(result2, message, receiptNumber, null, receipts, cardType)
+			public TransactionResult(TransactionResultEnum result, string message, string receiptNumber, IEnumerable<EFTReceipt> receipts, CardType cardType = CardType.Unknown) : this(result, message, receiptNumber, null, receipts, cardType)
 			{
 
 			}
 			
-			public TransactionResult(TransactionResultEnum result2, string message, string receiptNumber, int? amountInCents, CardType cardType = CardType.Unknown) : this(result2, message, receiptNumber, amountInCents, (IEnumerable<EFTReceipt>) null, cardType)
+			public TransactionResult(TransactionResultEnum result, string message, string receiptNumber, int? amountInCents, CardType cardType = CardType.Unknown) : this(result, message, receiptNumber, amountInCents, (IEnumerable<EFTReceipt>) null, cardType)
 			{
 
 			}
-			public TransactionResult(TransactionResultEnum result2, string message, string receiptNumber, int? amountInCents, EFTReceipt receipt, CardType cardType = CardType.Unknown) : this(result2, message, receiptNumber, amountInCents, new[] { receipt }, cardType)
+			public TransactionResult(TransactionResultEnum result, string message, string receiptNumber, int? amountInCents, EFTReceipt receipt, CardType cardType = CardType.Unknown) : this(result, message, receiptNumber, amountInCents, new[] { receipt }, cardType)
 			{
 
 			}
-			public TransactionResult(TransactionResultEnum result2, string message, string receiptNumber, int? amountInCents, IEnumerable<EFTReceipt> receipts, CardType cardType = CardType.Unknown)
+			public TransactionResult(TransactionResultEnum result, string message, string receiptNumber, int? amountInCents, IEnumerable<EFTReceipt> receipts, CardType cardType = CardType.Unknown)
 			{ 
 				AmountInCents = amountInCents;
-				Result = result2;
+				Result = result;
 				CardType = cardType;
 				Message = message;
 				ReceiptNumber = receiptNumber;

@@ -13,7 +13,7 @@ namespace EFTServer
     public class Logging : ILogging
     {
         // ReSharper disable once InconsistentNaming
-        public static object _logfileLock2 = new object();
+        public static object _mainLogfileLock = new object();
         private readonly bool _enabled;
         private readonly string _terminalInterface;
         readonly object _logfileLock = new object();
@@ -144,7 +144,7 @@ namespace EFTServer
         /// </summary>
         public static void WriteToMainLog(string sMessage)
         {
-            lock (_logfileLock2)
+            lock (_mainLogfileLock)
             {
                 for (var i = 0; i < 25; i++)
                 {

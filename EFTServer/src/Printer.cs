@@ -70,7 +70,7 @@ namespace EFTServer
             if (clearScreenOutput)
                 Preview.ClearLines();
 
-            var lines2 = receiptLines.Select(l => l.Value).ToList();
+            var jobLines = receiptLines.Select(l => l.Value).ToList();
 
             Logging.WriteToLog("Printer: Showing print preview");
             Preview.PrintReceipt(receiptType, receiptLines, receiptNumber);
@@ -84,11 +84,11 @@ namespace EFTServer
             var sJob = string.Format("{0}{{DeleteThis}}{1}.{2:N}",
                 WinprintFolder, receiptNumber, Guid.NewGuid());
 
-            if (lines2.Count > 0)
+            if (jobLines.Count > 0)
             {
                 Logging.WriteToLog("Printer: Creating printjob " + sJob);
                 // Code page 850 controls how non-ASCII characters are encoded in the job file.
-                File.WriteAllLines(sJob, lines2, Encoding.GetEncoding(850));
+                File.WriteAllLines(sJob, jobLines, Encoding.GetEncoding(850));
 
                 // The eft prefix needs all three: integrated receipts allowed in the constructor,
                 // requested by the caller, and an EFT receipt; anything else gets tr.
@@ -105,7 +105,7 @@ namespace EFTServer
                 File.Delete(sJob);
             }
             
-            lines2.Clear();
+            jobLines.Clear();
             ReleasePrintJob();
         }
 

@@ -370,7 +370,7 @@ namespace EFTServer.Comm.Tlv.Messages
          string delimiter = ",";
          // TicketData is optional and may be null, so a missing list prints as empty instead of
          // throwing.
-         IEnumerable<string> ticketDatasStrings = TicketData?.Select(td1 => td1.ToString());
+         IEnumerable<string> ticketDatasStrings = TicketData?.Select(ticket => ticket.ToString());
          if (ticketDatasStrings == null) { ticketDatasStrings = Enumerable.Empty<string>(); }
          string ticketDatas = String.Join(delimiter, ticketDatasStrings);
 
@@ -433,7 +433,7 @@ namespace EFTServer.Comm.Tlv.Messages
       {
          string delimiter = ",";
          // The same null handling as TotalsResponse, because TicketData is optional here too.
-         IEnumerable<string> ticketDatasStrings = TicketData?.Select(td1 => td1.ToString());
+         IEnumerable<string> ticketDatasStrings = TicketData?.Select(ticket => ticket.ToString());
          if (ticketDatasStrings == null) { ticketDatasStrings = Enumerable.Empty<string>(); }
          string ticketDatas = String.Join(delimiter, ticketDatasStrings);
 
@@ -486,7 +486,7 @@ namespace EFTServer.Comm.Tlv.Messages
       {
          string delimiter = ",";
          // The optional extras list may be null; it prints as empty in that case.
-         IEnumerable<string> extrasInfoStrings = ExtraInformation?.Select(td1 => td1.ToString());
+         IEnumerable<string> extrasInfoStrings = ExtraInformation?.Select(info => info.ToString());
          if (extrasInfoStrings == null) { extrasInfoStrings = Enumerable.Empty<string>(); }
          string extrasInfo = String.Join(delimiter, extrasInfoStrings);
 
