@@ -260,8 +260,7 @@ namespace EFTServer.Comm.CTEP
 
         public CTEPTransaction CreateTransaction(string merchantReference, int amountValue, TransactionTypeEnum transactionType, int requestId)
         {
-            var transaction = new CTEPTransaction(this, merchantReference, amountValue, transactionType, requestId);
-            return transaction;
+            return new CTEPTransaction(this, merchantReference, amountValue, transactionType, requestId);
         }
 
         public Task<IEnumerable<CTEPFinancialCounterInfo>> GetBalanceTerminalConsultation(string acquirerId)

@@ -11,7 +11,7 @@ namespace EFTServer.Comm.Tlv
             // Reads the message type as 4 BCD digits from the header. A null result means the
             // value could not be parsed.
             ulong? mt = Conversions.BcdToUInt64(header[Tag.MessageType].Data, 4);
-            return mt == null ? (MessageType?) null : (MessageType) (int) mt.Value;
+            return mt == null ? (MessageType?) null : (MessageType) mt.Value;
         }
 
         public static Type MessageTypeToType(MessageType? t)
@@ -21,8 +21,7 @@ namespace EFTServer.Comm.Tlv
 
             // The class is found by name, so every MessageType member must match a class in the
             // Messages namespace. An unmatched name returns null.
-            Type type = Type.GetType("EFTServer.Comm.Tlv.Messages.TlvMessage`1[EFTServer.Comm.Tlv.Messages." + t + "]");
-            return type;
+            return Type.GetType("EFTServer.Comm.Tlv.Messages.TlvMessage`1[EFTServer.Comm.Tlv.Messages." + t + "]");
         }
 
         /// <summary>

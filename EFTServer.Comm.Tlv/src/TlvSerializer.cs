@@ -138,8 +138,7 @@ namespace EFTServer.Comm.Tlv
 
         public static TlvBlock Serialize(object o)
         {
-            TlvBlock message = SerializeClass(o);
-            return message;
+            return SerializeClass(o);
         }
 
         private static TlvBlock SerializeClass(object o)

@@ -156,18 +156,18 @@ namespace EFTServer.Terminal
                 await Terminal.Init(id, socketCreator, Config, testEnvironment, host).ConfigureAwait(false);
 
                 // Determine terminal info
-                int refundtype = 0;
+                var refundtype = RefundType.None;
                 // Info is read again after Terminal.Init because the supported features may only
                 // be known once the terminal is initialised.
                 Info = Helper.GetTerminalAttribute(Terminal);
-                // Refund type is 0 with no refund support, 1 with Refund, and 2 when
-                // RefundOnDevice is set, which wins over Refund.
+                // Refund type is None with no refund support, AutoNoConfirm with Refund, and
+                // OnDevice when RefundOnDevice is set, which wins over Refund.
                 if (Info.TerminalSupport.HasFlag(TerminalSupport.Refund))
-                    refundtype = 1;
+                    refundtype = RefundType.AutoNoConfirm;
                 if (Info.TerminalSupport.HasFlag(TerminalSupport.RefundOnDevice))
-                    refundtype = 2;
+                    refundtype = RefundType.OnDevice;
 
-                TerminalState.RefundType = refundtype;
+                TerminalState.RefundType = (int)refundtype;
                 TerminalState.Status = TerminalStatus.TS_OPEN;
                 TerminalState.Type = Info.TerminalType;
 

@@ -20,7 +20,7 @@ namespace EFTServer
 		{
 			public int Status
 			{
-				get { return ReadValueFromRegistry("TerminalStatus") ?? (int)TerminalStatus.NotConnected; }
+				get { return ReadValueFromRegistry("TerminalStatus") ?? TerminalStatus.NotConnected; }
 				set { WriteValueToRegistry("TerminalStatus", value); }
 			}
 
@@ -493,9 +493,7 @@ namespace EFTServer
 		{
 			var transActionNumber = DateTime.Now.Hour; // Use time for unique transactionnumbers
 			var time = DateTime.Now.Minute * 100 + DateTime.Now.Second; 
-			var receipt = Helper.BuildReceiptNumber(0, transActionNumber, time);
-			
-			return receipt;
+			return Helper.BuildReceiptNumber(0, transActionNumber, time);
 		}
 
 		public string WorkStationID { get; }
